@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using SolmeRo.DB;
+using SolmeRo.HttpSrv;
+
+namespace SolmeRo.NORVEVO
+{
+	
+	class RequestHandler : IDisposable
+	{
+		private const int INTERVAL = 1000;
+		static bool dbChg = false;
+
+		private System.Timers.Timer updateTimer = null;
+
+		private DeviceHandler devHandler = null;
+
+		private Object newLock = null;
+		private Object updateLock = null;
+		private List<Device> newDevs = null;
+		private List<Device> existDevs = null;
+		private List<Device> updateDevs = null;
+
+		public RequestHandler()
+		{
+			devHandler = DeviceHandler.GetInstance();
+			devHandler.DevsChgEvent += DevsChg;
+
+			newLock = new Object();
+			updateLock = new Object();
+			newDevs = new List<Device>();
+			updateDevs = new List<Device>();
+			existDevs = devHandler.GetAllDevices();
+
+			updateTimer = new System.Timers.Timer();
+			updateTimer.Interval = INTERVAL;
+			updateTimer.Elapsed += UpdateDB;
+		}
+
+		public void DevsChg()
+		{
+			dbChg = true;
+		}
+
+		public void Setup()
+		{
+			updateTimer.Start();
+		}
+
+		public void Teardown()
+		{
+			dbChg = false;
+			Dispose();
+		}
+
+		private void UpdateDB(object sender, System.Timers.ElapsedEventArgs e)
+		{
+			if (newDevs.Count > 0)
+			{
+				lock (newLock)
+				{
+					devHandler.AddDevices(newDevs);
+					newDevs.Clear();
+				}
+			}
+
+			if (updateDevs.Count > 0)
+			{
+				lock (updateLock)
+				{
+					devHandler.UpdateDevices(updateDevs);
+					updateDevs.Clear();
+				}
+			}
+		}
+
+		private void SaveDev(Device device)
+		{
+			if (dbChg)
+			{
+				if (existDevs != null)
+					existDevs.Clear();
+				existDevs = devHandler.GetAllDevices();
+				dbChg = false;
+			}
+
+			bool be_processed = false;
+			if (existDevs != null)
+			{
+				foreach (Device item in existDevs)
+				{
+					Device d = (Device)item;
+					if (d.Mac == device.Mac)
+					{
+						if (DeviceUtils.DeviceChange(d, device))
+						{
+							lock (updateLock)
+							{
+								updateDevs.Add(d);
+							}                            
+						}
+						be_processed = true;
+						break;
+					}
+				}
+			}
+
+			if (!be_processed)
+			{
+				lock (newLock)
+				{
+					foreach (Device item in newDevs)
+					{
+						Device d = (Device)item;
+						if (d.Mac == device.Mac)
+						{
+							be_processed = true;
+							break;
+						}
+					}
+					if (!be_processed)
+						newDevs.Add(device);
+				}
+			}
+		}
+
+		public void HdlReq(String request)
+		{
+			if (request.IndexOf("ua-profile") < 0)
+				return;
+
+			Device device = Req2Dev(request);
+			if (device == null)
+				return;
+
+			SaveDev(device);
+
+			if (request.IndexOf("get-config") > 0)
+			{
+				DispatchCfg(device);
+			}
+
+		}
+
+		private void DispatchCfg(Device device)
+		{
+			var mac = DeviceUtils.MacFormat(device.Mac);
+			var model_dir = "configFiles/" + device.Model;
+			var new_file = model_dir + "/" + device.Id + ".cfg";
+			var old_file = model_dir + "/" + mac + ".cfg";
+			if (CfgUtils.FileExist(new_file))
+			{
+                CfgUtils.CopyFile(new_file, old_file);
+                device.UploadConfig();
+			}
+		}
+
+		private Device Req2Dev(string request)
+		{
+			string[] NetField = request.Split(';');
+			string[] KeyArray = new string[] { "host", "mac", "model", "rip", "rport", "version", "vendor", "displayname", "number", "hotel", "floor", "room", "srv1reg", "srv2reg","id" };
+			Dictionary<string, string> Field = new Dictionary<string, string>();
+			foreach (string kv in NetField)
+			{
+				foreach (String key in KeyArray)
+				{
+					if (kv.ToLower().IndexOf(key) < 0)
+					{
+						continue;
+					}
+					if (kv.Length < key.Length + 1)
+					{
+						continue;
+					}
+					try
+					{
+						string value = kv.Substring(key.Length + 1);
+						value = value.Replace('\"', ' ').Trim();
+						Field.Add(key, value);
+					}
+					catch
+					{
+					}
+				}
+			}
+
+			Device device = new Device();
+			if (Field.ContainsKey("host"))
+				device.Ip = Field["host"];
+			if (Field.ContainsKey("mac"))
+				device.Mac = Field["mac"];
+			if (Field.ContainsKey("model"))
+				device.Model = Field["model"];
+			if (Field.ContainsKey("rip"))
+				device.RouteIp = Field["rip"];
+			if (Field.ContainsKey("rport"))
+				device.RoutePort = Int32.Parse(Field["rport"]);
+			if (Field.ContainsKey("version"))
+				device.Version = Field["version"];
+			if (Field.ContainsKey("vendor"))
+				device.Vendor = Field["vendor"];
+			if (Field.ContainsKey("displayname"))
+				device.Name = device.Alias = Field["displayname"];
+			if (Field.ContainsKey("number"))
+				device.Sip = Field["number"];
+			if (Field.ContainsKey("hotel"))
+				device.Hotel = Field["hotel"];
+			if (Field.ContainsKey("floor"))
+				device.Floor = Field["floor"];
+			if (Field.ContainsKey("room"))
+				device.Room = Field["room"];
+			if (Field.ContainsKey("srv1reg"))
+				device.RegStateSrv1 = Field["srv1reg"];
+			if (Field.ContainsKey("srv2reg"))
+				device.RegStateSrv2 = Field["srv2reg"];
+			if (Field.ContainsKey("id"))
+				device.Id = Int32.Parse(Field["id"]);
+
+			if (device.Ip.Equals("0.0.0.0"))
+				device.Ip = device.RouteIp;
+
+			String mac = device.Mac;
+			if (mac.Length < 12)
+				return null;
+
+			if (mac.Length > 12)
+				mac = mac.Substring(mac.Length - 12);
+
+			mac = mac.Insert(2, "-").Insert(5, "-")
+				.Insert(8, "-").Insert(11, "-").Insert(14, "-");
+			mac = mac.ToUpper();
+			device.Mac = mac;
+
+			String model = device.Model;
+			model = model.Replace(' ', '_');
+			model = model.Replace("/", "_");
+			device.Model = model;
+
+            device.Account = devHandler.DefaultWebAccount;
+            device.Pin = devHandler.DefaultWebPin;
+
+			return device;
+		}
+
+		public void Dispose()
+		{
+			if (updateTimer != null)
+			{
+				updateTimer.Stop();
+				updateTimer.Dispose();
+			}
+		}
+	}
+}

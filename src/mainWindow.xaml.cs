@@ -1,0 +1,362 @@
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Controls;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+using SolmeRo.Tools;
+using SolmeRo.Communicator;
+
+using MahApps.Metro.Controls;
+using MahApps.Metro.Controls.Dialogs;
+
+using SolmeRo.DB;
+using SolmeRo.Config;
+
+namespace SolmeRo {
+	public partial class UMessageBox:MetroWindow {
+		/// <summary>
+		/// Stays false unless the first button's Click handler runs, so closing by Escape, the
+		/// window's close button or the second button reports false.
+		/// </summary>
+		bool resualt=false;
+
+		private UMessageBox() {
+			InitializeComponent();
+		}
+
+
+		public string Message {
+			get {
+				return lblMsg.Text;
+			}
+			set {
+				lblMsg.Text=value;
+			}
+		}
+
+		public string Button1String {
+			get {
+				return Button1.Content.ToString();
+			}
+			set {
+				Button1.Content=value;
+			}
+		}
+		public string Button2String {
+			get {
+				return Button2.Content.ToString();
+			}
+			set {
+				Button2.Content=value;
+			}
+		}
+
+		public static void show(string msg) {
+			UMessageBox box=new UMessageBox();
+
+			box.Title=Lang.GetDynamicString("strTips");
+
+			box.Message=msg;
+			box.Button2String=Lang.GetDynamicString("strOk");
+			// Button1 is hidden and collapsed so the single-button dialog shows only Button2 and
+			// Escape or Enter still close it.
+			box.Button1.Opacity=0;
+			box.Button1.Visibility=Visibility.Collapsed;
+
+			box.Button2.Focus();
+			box.Button2.IsDefault=true;
+			box.ShowDialog();
+			}
+
+		public static void show(string title,string msg,string button) {
+			UMessageBox box=new UMessageBox();
+
+			// A null title or button text falls back to the localized tips and OK strings.
+			if(title==null)title=Lang.GetDynamicString("strTips");
+			if(button==null)button=Lang.GetDynamicString("strOk");
+			box.Title=title;
+
+			box.Message=msg;
+			box.Button2String=button;
+			box.Button1.Opacity=0;
+			box.Button1.Visibility=Visibility.Collapsed;
+
+			box.Button2.Focus();
+			box.Button2.IsDefault=true;
+			box.ShowDialog();
+			}
+
+		/// <summary>
+		/// Returns true only when the first button is clicked; defaultYes picks which button takes
+		/// focus and responds to Enter.
+		/// </summary>
+		public static bool show(string title,string msg,string strBtn1,string strBtn2,bool defaultYes) {
+			UMessageBox box=new UMessageBox();
+
+			box.Title=title;
+
+			box.Message=msg;
+			box.Button1String=strBtn1;
+			box.Button2String=strBtn2;
+
+			if(defaultYes) {
+				box.Button1.Focus();
+				box.Button1.IsDefault=true;
+			}
+			else {
+				box.Button2.Focus();
+				box.Button2.IsDefault=true;
+			}
+			box.ShowDialog();
+
+			return box.resualt;
+		}
+
+		
+		/// <summary>
+		/// Wired to Button1's Click; the XAML also routes its MouseLeftButtonDown to the "no"
+		/// handler.
+		/// </summary>
+		private void Yes_MouseLeftButtonDown(object sender,RoutedEventArgs e) {
+			resualt=true;
+			this.Close();
+		}
+
+		private void No_MouseLeftButtonDown(object sender,RoutedEventArgs e) {
+			resualt=false;
+			this.Close();
+		}
+
+		/// <summary>
+		/// Hovering away from a button drops its Enter-key default, so after the pointer leaves,
+		/// Enter no longer answers the dialog.
+		/// </summary>
+		private void Button2_MouseLeave(object sender,MouseEventArgs e) {
+			Button2.IsDefault=false;
+		}
+
+		private void Button1_MouseLeave(object sender,MouseEventArgs e) {
+			Button1.IsDefault=false;
+		}
+
+		private void main_PreviewKeyDown(object sender,KeyEventArgs e) {
+			UIElement item=(UIElement)e.OriginalSource;
+
+			// Escape always counts as the negative answer, whatever button has focus.
+			if(e.Key==Key.Escape) {
+				resualt=false;
+				this.Close();
+			}
+		}
+	}
+
+}
+
+
+
+namespace SolmeRo.tools {
+   
+    /// <summary>
+    /// Paging.xaml 的交互逻辑
+    /// </summary>
+    public partial class Paging : UserControl {
+        /// <summary>
+        /// Page buttons are filled only after OnLoaded builds BtnList, so showPages must not be
+        /// called before the control has loaded.
+        /// </summary>
+        public Paging() {
+            InitializeComponent();
+        }
+
+        //当前页改变的委托
+        public delegate void CurrentPageChangeHandler(int currentPage);
+
+        //当前页改变的事件
+        public event CurrentPageChangeHandler CurrentPageChange;
+
+        //属性变量
+        private int _totalPage = 0;
+        private int _currentPage = 0;
+
+        //按钮列表
+        private List<Button> BtnList = null;
+
+        /// <summary>
+        /// 控件加载时执行的操作
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void OnLoaded(object sender,RoutedEventArgs e) {
+            BtnList = new List<Button>();
+            BtnList.Add(Page_1Btn);
+            BtnList.Add(Page_2Btn);
+            BtnList.Add(Page_3Btn);
+            BtnList.Add(Page_4Btn);
+            BtnList.Add(Page_5Btn);
+        }
+
+        /// <summary>
+        /// 跳到某页
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void PageHref(object sender,RoutedEventArgs e) {
+            //获取点击的页号
+            var btn = sender as Button;
+            // The button's current label is the page number it stands for, since DisplayPaging
+            // rewrites the labels when the window shifts.
+            int currentPage = int.Parse(btn.Content.ToString());
+            _currentPage = currentPage;
+
+            DisplayPaging();
+        }
+        /// <summary>
+        /// 转到下一页
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void NextPage(object sender,RoutedEventArgs e) {
+            // Next and previous stop at the range 1 to _totalPage.
+            if(_currentPage < _totalPage) {
+                _currentPage++;
+
+                DisplayPaging();
+            }
+        }
+
+        /// <summary>
+        /// 转到上一页
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void PrevPage(object sender,RoutedEventArgs e) {
+            if(_currentPage > 1) {
+                _currentPage--;
+
+                DisplayPaging();
+            }
+        }
+
+        /// <summary>
+        /// 转到指定页
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void AppointHref(object sender,RoutedEventArgs e) {
+
+            //正则用与匹配数字
+            Regex regInput = new Regex("^(-?\\d+)(\\.\\d+)?$");
+            string str = PageTBox.Text;
+
+            //为整数时将此数赋给_currentPage
+            int currentPage;
+            // The regex also accepts decimals and negatives, but int.TryParse rejects decimals, so
+            // only whole numbers move the page; other input just redraws the current page.
+            if(regInput.IsMatch(str) && int.TryParse(str, out currentPage)) {
+                _currentPage = currentPage;
+
+                //小于1或大于总页数时，赋上对应的1或总页数值。
+                if(currentPage < 1)
+                    _currentPage = 1;
+                // Out-of-range input is clamped, e.g. 0 becomes 1 and 12 with 8 total pages
+                // becomes 8.
+                if(currentPage > _totalPage)
+                    _currentPage = _totalPage;
+            }
+
+            DisplayPaging();
+        }
+
+        /// <summary>
+        /// 分页功能实现方法
+        /// </summary>
+        private void DisplayPaging() {
+            //第一页时不能向上翻页
+            if(_currentPage == 1) {
+                Page_1Btn.IsEnabled = false;
+                PrevPageBtn.IsEnabled = false;
+            }
+            else {
+                Page_1Btn.IsEnabled = true;
+                PrevPageBtn.IsEnabled = true;
+            }
+
+            //最后一页时不能向下翻页
+            if(_currentPage == _totalPage) {
+                Page_5Btn.IsEnabled = false;
+                NextPageBtn.IsEnabled = false;
+            }
+            else {
+                Page_5Btn.IsEnabled = true;
+                NextPageBtn.IsEnabled = true;
+            }
+
+            int PageCount = 5;//显示按钮的数量
+            int beginPage = 1;
+
+            //总页数小于按钮数与总页数相等否则对应修改页码按钮及个数
+            if(_totalPage < PageCount) {
+                // With fewer than five pages, only that many buttons get labels and the rest are
+                // collapsed.
+                PageCount = _totalPage;
+
+                //将多余页码按钮屏蔽
+                for(int i = 5; i > _totalPage; i--) {
+                    var btn = BtnList[i - 1];
+                    btn.Visibility = Visibility.Collapsed;
+                }
+				// 显示可用的按钮
+				for (int i = 2; i < _totalPage; i++) {
+					var btn = BtnList[i];
+					btn.Visibility = Visibility.Visible;
+				}
+            }
+            else {
+                // Button five may have been collapsed by an earlier small total.
+                BtnList[4].Visibility = Visibility.Visible;
+                //当前页大于2时要向左偏移
+                if(_currentPage - 2 > 1) {
+                    // The five buttons centre on the current page, e.g. page 6 of 20 shows 4 to 8.
+                    beginPage = _currentPage - 2;
+                    //当前页在末尾两页时保证页面一直停留在最后5页
+                    if(_currentPage + 2 > _totalPage)
+                        beginPage = _totalPage - 5 + 1;
+                }
+                else {
+                    beginPage = 1;//当前页小于或等于2显示起始页
+                }
+            }
+
+            //修改页码按钮的页码数显示
+            for(int i = 0; i < PageCount; i++) {
+                Button btn = BtnList[i];
+                btn.Content = (beginPage + i).ToString();
+                btn.IsEnabled = true;
+                //当前页则按钮不可点击
+                if(beginPage + i == _currentPage) {
+                    // The current page's button is disabled so it reads as selected.
+                    btn.IsEnabled = false;
+                }
+            }
+
+            //上方显示信息修改
+            PageDetail.Content = Lang.GetDynamicString("strPage") + " " + _currentPage + "/" + Lang.GetDynamicString("strTotal") + " " + _totalPage+" "+Lang.GetDynamicString("strPage");
+
+            //调用外界方法
+            if(CurrentPageChange != null)
+                CurrentPageChange(_currentPage);
+        }
+        /// <summary>
+        /// 展示分页的外部接口
+		/// </summary>
+		/// <param name="totalPage"></param>
+		/// <param name="currentPage"></param>
+        public void showPages(int totalPage, int currentPage) {
+            _totalPage = totalPage;
+            _currentPage = currentPage;
+
+            DisplayPaging();
+        }
+    }
+}
