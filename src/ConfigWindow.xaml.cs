@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using SolmeRo.Log;
 using SolmeRo.Config;
 

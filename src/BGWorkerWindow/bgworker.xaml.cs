@@ -1,9 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
-using MahApps.Metro;
 
-namespace BGWorkerWindow
+namespace SolmeRo.BGWorkerWindow
 {
     /// <summary>
     /// BGWorker.xaml 的交互逻辑

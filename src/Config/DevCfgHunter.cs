@@ -4,7 +4,6 @@ using System.IO;
 using SolmeRo;
 using SolmeRo.DB;
 
-using SolmeRo.Communicator;
 
 namespace SolmeRo.Config {
     class DevCfgHunter {

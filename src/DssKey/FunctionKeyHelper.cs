@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 
-using SolmeRo.MainWin;
 using SolmeRo.DB;
 using System.Windows;
 using SolmeRo.Config;

@@ -1,7 +1,6 @@
 using System;
 using VDS.Web;
 using VDS.Web.Handlers;
-using VDS.Web.Utility;
 using SolmeRo.DB;
 using System.IO;
 using SolmeRo.NORVEVO;

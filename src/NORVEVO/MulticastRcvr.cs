@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Collections.Generic;
 using System.IO;
-using LumiSoft.Net.SIP;
 using LumiSoft.Net;
 using LumiSoft.Net.SIP.Stack;
 
