@@ -1,0 +1,13 @@
+// Stand-in for MahApps.Metro's MetroWindow: a plain WPF Window, so the program's windows open and
+// behave as windows do, without the Metro look.
+using System.Windows;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://metro.mahapps.com/winfx/xaml/controls", "MahApps.Metro.Controls")]
+
+namespace MahApps.Metro.Controls
+{
+    public class MetroWindow : Window
+    {
+    }
+}
