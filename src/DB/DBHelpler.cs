@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Data.SQLite;
@@ -128,6 +129,61 @@ namespace SolmeRo.DB
             catch (Exception e)
             {
                 //沉默忽略
+            }
+
+            ReleaseConnection();
+            return dbResult;
+        }
+
+        /// <summary>
+        /// Runs sql once for each set of values, all in one transaction; a set gives @p0, @p1, ...
+        /// in order, and null goes in as NULL. As with Execute, State is 200 only on success, and a
+        /// SELECT leaves its rows, for the last set, in DataTable.
+        /// </summary>
+        public DBResult Execute(string sql, IEnumerable<object[]> valueSets)
+        {
+            DBResult dbResult = new DBResult();
+            dbResult.State = 405;
+
+            SQLiteConnection conn = GetConnection();
+            if (conn == null) return dbResult;
+
+            bool query = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase);
+            try
+            {
+                using (SQLiteTransaction transaction = conn.BeginTransaction())
+                using (SQLiteCommand command = conn.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    command.CommandText = sql;
+                    foreach (object[] values in valueSets)
+                    {
+                        command.Parameters.Clear();
+                        for (int i = 0; i < values.Length; i++)
+                        {
+                            command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+                        }
+                        if (query)
+                        {
+                            DataTable table = new DataTable();
+                            using (SQLiteDataReader reader = command.ExecuteReader())
+                            {
+                                table.Load(reader);
+                            }
+                            dbResult.DataTable = table;
+                        }
+                        else
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                    }
+                    transaction.Commit();
+                    dbResult.State = 200;
+                }
+            }
+            catch (Exception)
+            {
+                // The transaction is rolled back as it is disposed uncommitted.
             }
 
             ReleaseConnection();

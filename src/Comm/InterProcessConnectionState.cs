@@ -1,0 +1,10 @@
+namespace SolmeRo.Comm
+{
+    /// <summary>
+    /// Connection state of an inter-process pipe handle.
+    /// </summary>
+    public enum InterProcessConnectionState
+    {
+        NotSet = 0,
+    }
+}
