@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using SolmeRo.DB;
 using Xunit;
@@ -8,7 +9,7 @@ namespace SolmeRo.Tests
     {
         public LoginTests()
         {
-            Program.EnterWorkingFolder();
+            Environment.CurrentDirectory = System.IO.Path.GetDirectoryName(typeof(Program).Assembly.Location);
         }
 
         [Fact]
