@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using SolmeRo.Config;
 
 namespace SolmeRo.DB
@@ -68,15 +69,19 @@ namespace SolmeRo.DB
             return ds;
         }
 
+        /// <summary>
+        /// A new row starts with the table's defaults for chk_times and online: not yet checked,
+        /// and online, since the phone has just reported.
+        /// </summary>
         public void AddDevices(ICollection<Device> devices)
         {
             string sql = "INSERT INTO devices (model,mac,route_ip,route_port,reg_state_srv1,reg_state_srv2,ip,version,sip,"
-                + "name,alias,hotel,floor,room,account,pin,vendor,chk_times,online,create_time) VALUES "
-                + "(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12,@p13,@p14,@p15,@p16,@p17,@p18,@p19);";
+                + "name,alias,hotel,floor,room,account,pin,vendor,create_time) VALUES "
+                + "(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9,@p10,@p11,@p12,@p13,@p14,@p15,@p16,@p17);";
             List<object[]> rows = new List<object[]>();
             foreach (Device dev in devices)
             {
-                List<object> values = new List<object>(Values(dev));
+                List<object> values = new List<object>(Values(dev).Take(17));
                 values.Add(DateTime.Now.ToString());
                 rows.Add(values.ToArray());
             }

@@ -9,7 +9,7 @@ namespace SolmeRo.Tests
     {
         public LoginTests()
         {
-            Environment.CurrentDirectory = System.IO.Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            Environment.CurrentDirectory = Program.OutputFolder;
         }
 
         [Fact]

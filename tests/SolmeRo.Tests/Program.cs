@@ -23,11 +23,20 @@ namespace SolmeRo.Tests
         private static bool sipStarted = false;
 
         /// <summary>
+        /// The build's output folder; the runner loads the test assembly from a shadow copy, so
+        /// its Location is elsewhere.
+        /// </summary>
+        public static string OutputFolder
+        {
+            get { return Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath); }
+        }
+
+        /// <summary>
         /// Enters the working folder and creates the database, as LoginWindow does on load.
         /// </summary>
         public static void EnterWorkingFolder()
         {
-            Environment.CurrentDirectory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            Environment.CurrentDirectory = OutputFolder;
             DBHelpler.GetInstance().InitDB();
         }
 
