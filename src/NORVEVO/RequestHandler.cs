@@ -164,7 +164,7 @@ namespace SolmeRo.NORVEVO
 			{
 				foreach (String key in KeyArray)
 				{
-					if (kv.ToLower().IndexOf(key) < 0)
+					if (kv.ToLower().IndexOf(key) != 0)
 					{
 						continue;
 					}

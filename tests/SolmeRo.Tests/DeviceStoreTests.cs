@@ -33,7 +33,7 @@ namespace SolmeRo.Tests
         private static string Report(string ip, string mac, string extra)
         {
             return "rip:" + ip + ";rport:5070;mac:" + mac + ";host:" + ip
-                + ";event:ua-profile;model=X3;version=2.0.1;displayname=\"Lobby\";number=1001" + extra;
+                + ";event:ua-profile;model=X3;version=2.0.1;displayname=\"David\";number=1001" + extra;
         }
 
         private List<Device> WaitFor(string mac, Func<List<Device>, bool> done)
@@ -63,7 +63,7 @@ namespace SolmeRo.Tests
                 Assert.Equal("2.0.1", dev.Version);
                 Assert.Equal(Program.PhoneIp, dev.Ip);
                 Assert.Equal(5070, dev.RoutePort);
-                Assert.Equal("Lobby", dev.Name);
+                Assert.Equal("David", dev.Name);
                 Assert.Equal("1001", dev.Sip);
                 Assert.Equal("admin", dev.Account);
 
