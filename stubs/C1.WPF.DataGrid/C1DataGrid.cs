@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Threading;
 using WpfCell = System.Windows.Controls.DataGridCell;
 using WpfColumn = System.Windows.Controls.DataGridColumn;
 
@@ -19,7 +18,15 @@ namespace C1.WPF.DataGrid
 {
     public class C1DataGrid : ContentControl
     {
+        private const string GroupContainerXaml =
+            "<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='GroupItem'>" +
+            "<Setter Property='Template'><Setter.Value><ControlTemplate TargetType='GroupItem'>" +
+            "<Expander IsExpanded='True' Header='{Binding Name}'><ItemsPresenter/></Expander>" +
+            "</ControlTemplate></Setter.Value></Setter></Style>";
+
         private readonly System.Windows.Controls.DataGrid grid = new System.Windows.Controls.DataGrid();
+
+        private bool committingRow;
 
         public C1DataGrid()
         {
@@ -27,22 +34,25 @@ namespace C1.WPF.DataGrid
             grid.CanUserDeleteRows = false;
             grid.SelectionUnit = DataGridSelectionUnit.CellOrRowHeader;
             grid.SelectionMode = DataGridSelectionMode.Extended;
-            grid.GroupStyle.Add(GroupStyle.Default);
+            // A group shows as an expander headed by its name, e.g. the model the devices page
+            // groups by.
+            grid.GroupStyle.Add(new GroupStyle { ContainerStyle = (Style)XamlReader.Parse(GroupContainerXaml) });
             grid.BeginningEdit += (sender, e) =>
             {
                 DataGridBeginningEditEventArgs args = new DataGridBeginningEditEventArgs();
                 if (BeginningEdit != null) BeginningEdit(this, args);
                 e.Cancel = args.Cancel;
             };
-            // The grid writes the edited value into the item after CellEditEnding returns, so the
-            // event is raised once that has happened.
+            // WPF's grid writes edited values into the item only when the row is committed, so a
+            // committed cell commits its row at once; then the item holds the value and the event
+            // is raised. The nested CellEditEnding of that row commit is let through.
             grid.CellEditEnding += (sender, e) =>
             {
-                if (e.EditAction != DataGridEditAction.Commit || e.Cancel) return;
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-                {
-                    if (CommittedEdit != null) CommittedEdit(this, new DataGridCellEventArgs());
-                }));
+                if (e.EditAction != DataGridEditAction.Commit || e.Cancel || committingRow) return;
+                committingRow = true;
+                bool committed = grid.CommitEdit(DataGridEditingUnit.Row, true);
+                committingRow = false;
+                if (committed && CommittedEdit != null) CommittedEdit(this, new DataGridCellEventArgs());
             };
             Selection = new DataGridSelection(this);
             Rows = new DataGridRowCollection(this);
@@ -96,13 +106,17 @@ namespace C1.WPF.DataGrid
             }
         }
 
+        /// <summary>
+        /// The item of the current cell, which is the row an edit begins in; else the first
+        /// selected item.
+        /// </summary>
         public object SelectedItem
         {
             get
             {
+                if (IsDataItem(grid.CurrentItem)) return grid.CurrentItem;
                 object[] items = SelectedItems;
-                if (items.Length > 0) return items[0];
-                return IsDataItem(grid.CurrentItem) ? grid.CurrentItem : null;
+                return items.Length > 0 ? items[0] : null;
             }
         }
 
