@@ -61,12 +61,13 @@ namespace SolmeRo
         {
             if (UMessageBox.show(Lang.GetDynamicString("strTips"), Lang.GetDynamicString("strApply") + "?", Lang.GetDynamicString("strYes"), Lang.GetDynamicString("strNo"), false))
             {
-                // A fresh reader is used here, so the account write does not pass through
-                // mLocalCfg, which may hold unsaved model edits.
+                // A fresh reader is used here and then kept as mLocalCfg, so the model saves that
+                // write mLocalCfg's whole document do not bring back the old account.
                 CfgXmlUtils localCfg = new CfgXmlUtils(SYS_CFG_FILE);
                 localCfg.ModifyNodeValue("Common/DefWebAccount", webAccount.Text);
                 localCfg.ModifyNodeValue("Common/DefWebPin", webPin.Text);
                 localCfg.Save();
+                mLocalCfg = localCfg;
                 // The handler is updated only after the file is saved, so Reset afterwards
                 // restores the newly applied values.
                 mDevHandler.DefaultWebAccount = webAccount.Text;

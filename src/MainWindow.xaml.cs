@@ -175,7 +175,8 @@ namespace SolmeRo
             if(mSysLang.Equals(selectLang)) return;
 
             // The choice is saved before the resources are reloaded, so it persists across
-            // restarts.
+            // restarts. The file is read afresh, so settings saved since login are kept.
+            mSysCfgUtils = new CfgXmlUtils(SYS_CFG_FILE);
             mSysCfgUtils.ModifyNodeValue("Common/SysLanguage", selectLang);
             mSysCfgUtils.Save();
             mSysLang = selectLang;
