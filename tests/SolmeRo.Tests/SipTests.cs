@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using SolmeRo.Config;
 using SolmeRo.DB;
 using SolmeRo.HttpSrv;
 using SolmeRo.NORVEVO;
@@ -95,6 +97,26 @@ namespace SolmeRo.Tests
                 Assert.Contains("\r\nContent-Type: application/url\r\n", upload);
                 Assert.Contains("\r\nContent-Length: " + url.Length + "\r\n", upload);
                 Assert.EndsWith("\r\n\r\n" + url, upload);
+            }
+        }
+
+        [Fact]
+        public void UpgradeOfRoutedPhonePublishesTheImageAndNotifies()
+        {
+            Program.StartSip();
+            using (UdpClient phone = Phone(5073))
+            {
+                File.WriteAllText("routed.z", "image");
+                Device dev = new Device { Model = "X9", Mac = "00-11-22-33-44-55", Ip = "10.78.0.20", RouteIp = Program.PhoneIp, RoutePort = 5073 };
+                dev.Upgrade("routed.z");
+
+                string notify = Receive(phone, "application/url");
+                HttpSrvCtrl srv = HttpSrvCtrl.GetInstance();
+                string url = "http://" + srv.ServerHost + ":" + srv.ServerPort + "/";
+                Assert.NotNull(notify);
+                Assert.EndsWith("\r\n\r\n" + url + "CFG/X9/001122334455.cfg", notify);
+                Assert.Equal("image", File.ReadAllText("CFG/X9/routed.z"));
+                Assert.Equal(url + "CFG/X9/routed.z", new CfgXmlUtils("CFG/X9/X9.cfg").GetNodeValue("AUTOUPDATE_CONFIG_MODULE/Auto_Image_Url"));
             }
         }
 

@@ -24,10 +24,6 @@ namespace SolmeRo.Tests
         public TransferTests()
         {
             Program.EnterWorkingFolder();
-            // The runner loads this assembly from a shadow copy without _sys, so the output
-            // folder is entered by the build's path (main's Program.OutputFolder does the same).
-            Environment.CurrentDirectory = Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath);
-            DBHelpler.GetInstance().InitDB();
         }
 
         [Fact]
