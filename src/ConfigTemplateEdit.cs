@@ -240,7 +240,7 @@ namespace SolmeRo
                     else
                     {
                         if (!mIsNewPlatform)
-                            cfgUtilsTxt.modifyLine(cfgUtilsTxt.parseValue(mLangItem.NameInConfig), selectedItem.StringInPhone);
+                            cfgUtilsTxt.modifyLine(cfgUtilsTxt.parseValue(mLangItem.NameInConfig), selectedItem.IdInPhone.ToString());
                         else
                             cfgUtilsTxt.modifyLine(cfgUtilsTxt.parseValue("Default Language "), selectedItem.StringInPhone);
                     }
@@ -646,7 +646,13 @@ namespace SolmeRo
                     ApplyConfig2File(file);
 
                     //Apply Account Info
-                    if (mAdvanceCfg != null)
+                    if (mAdvanceCfg != null && !mIsXml)
+                    {
+                        CfgTxtUtils cfgUtilsTxt = new CfgTxtUtils(file);
+                        mAdvanceCfg.ApplyAccountCfgFile(mAdvanceCfg.CommCfgItemList, cfgUtilsTxt, file);
+                        mAdvanceCfg.ApplyDialPlanCfgFile(mAdvanceCfg.DialPlanCfgItemList, cfgUtilsTxt, file);
+                    }
+                    else if (mAdvanceCfg != null)
                     {
                         CfgXmlUtils cfgUtils = new CfgXmlUtils(file);
                         if (cfgUtils != null)

@@ -431,7 +431,6 @@ namespace SolmeRo
             mFinishedList = new List<Account>();
             double counter = 0;
 
-            string configFilePath = null;
             mMessage = null;
             string tmp = null;
             string ConFileName = null;
@@ -443,6 +442,7 @@ namespace SolmeRo
                     break;
                 }
 
+                string configFilePath = null;
                 try
                 {
                     tmp = mDirConfigFiles + "/" + item.Dev.Model;
@@ -467,15 +467,19 @@ namespace SolmeRo
                 if (File.Exists(configFilePath))
                 {
                     // ApplyConfig2File reads combo box selections, so it must run on the UI
-                    // thread. configFilePath is shared by every loop pass, so a queued delegate
-                    // may see the path of a later device.
+                    // thread. Each loop pass has its own configFilePath, so a queued delegate
+                    // keeps the path of its own device.
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
                         ApplyConfig2File(configFilePath);
-                        if (mAdvanceCfg != null)
+                        if (mAdvanceCfg != null && !mIsXml)
                         {
-                            // Advanced settings are always applied through the XML reader,
-                            // whatever the file's format.
+                            CfgTxtUtils txtUtil = new CfgTxtUtils(configFilePath);
+                            mAdvanceCfg.ApplyAccountCfgFile(mAdvanceCfg.CommCfgItemList, txtUtil, configFilePath);
+                            mAdvanceCfg.ApplyDialPlanCfgFile(mAdvanceCfg.DialPlanCfgItemList, txtUtil, configFilePath);
+                        }
+                        else if (mAdvanceCfg != null)
+                        {
                             CfgXmlUtils xmlUtil = new CfgXmlUtils(configFilePath);
                             if (xmlUtil != null)
                             {

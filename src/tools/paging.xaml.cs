@@ -10,11 +10,12 @@ namespace SolmeRo.tools {
     /// </summary>
     public partial class Paging : UserControl {
         /// <summary>
-        /// Page buttons are filled only after OnLoaded builds BtnList, so showPages must not be
-        /// called before the control has loaded.
+        /// BtnList is built here as well as in OnLoaded, because a Paging inside a collapsed
+        /// Expander is not loaded until the Expander opens, and showPages may come before that.
         /// </summary>
         public Paging() {
             InitializeComponent();
+            OnLoaded(this, null);
         }
 
         //当前页改变的委托
