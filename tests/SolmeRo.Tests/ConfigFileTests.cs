@@ -24,9 +24,6 @@ namespace SolmeRo.Tests
         public ConfigFileTests()
         {
             Program.EnterWorkingFolder();
-            // The runner may shadow-copy the test assembly, leaving Program in a folder without
-            // _sys; the output folder is the AppDomain's base.
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             dir = Path.Combine(Environment.CurrentDirectory, "cfgtests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             sys = new CfgXmlUtils("_sys/sysCfg.xml");
