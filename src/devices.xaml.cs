@@ -83,8 +83,8 @@ namespace SolmeRo
                     var devs = from devices in dsDev.Tables["Devices"].AsEnumerable()
                                    select new Device()
                                    {
-                                       // Parse throws if id, online or route_port is empty or
-                                       // malformed, which aborts the whole load.
+                                       // Parse throws if id, online, route_port or chk_times
+                                       // is empty or malformed, which aborts the whole load.
                                        Id = Int32.Parse(devices["id"].ToString()),
                                        Model = (devices["model"].ToString()),
                                        Mac = (devices["mac"].ToString()),
@@ -95,6 +95,10 @@ namespace SolmeRo
                                        Sip = (devices["sip"].ToString()),
                                        Name = (devices["name"].ToString()),
                                        Alias = (devices["alias"].ToString()),
+                                       Hotel = (devices["hotel"].ToString()),
+                                       Floor = (devices["floor"].ToString()),
+                                       Room = (devices["room"].ToString()),
+                                       ChkTimes = Int32.Parse(devices["chk_times"].ToString()),
                                        Account = (devices["account"].ToString()),
                                        Pin = (devices["pin"].ToString()),
                                        Vendor = (devices["vendor"].ToString()),
