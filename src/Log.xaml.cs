@@ -187,6 +187,8 @@ namespace SolmeRo
                 List<LogInfo> tmpList = mLogHdler.GetLogs();
                 if (tmpList != null && tmpList.Count > 0 && mLogList != null)
                 {
+                    // Oldest first, so that rows inserted one by one at the top end newest first.
+                    tmpList.Reverse();
                     foreach (LogInfo newTmp in tmpList)
                     {
                         bool bExist = false;
