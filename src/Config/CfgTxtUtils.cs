@@ -96,14 +96,9 @@ namespace SolmeRo.Config
             List<FunctionKey> keys = new List<FunctionKey>();
             FunctionKey key = null;
             HashSet<string> properties = new HashSet<string>();
-            Regex regex = new Regex("^(" + Regex.Escape(prefix) + "\\d+) (\\w+)$");
-            foreach (string line in mLines)
+            foreach (KeyValuePair<Match, string> property in PropertyLines(prefix, "\\w+"))
             {
-                int colon = line.IndexOf(':');
-                Match match = colon < 0 ? Match.Empty : regex.Match(line.Substring(0, colon).TrimEnd());
-                if (!match.Success)
-                    continue;
-
+                Match match = property.Key;
                 string id = match.Groups[1].Value;
                 if (key == null || key.Id != id || !properties.Add(match.Groups[2].Value))
                 {
@@ -114,7 +109,7 @@ namespace SolmeRo.Config
                     properties.Add(match.Groups[2].Value);
                 }
 
-                string value = line.Substring(colon + 1);
+                string value = property.Value;
                 switch (match.Groups[2].Value)
                 {
                     case "Type":
@@ -139,20 +134,30 @@ namespace SolmeRo.Config
         public Dictionary<string, Dictionary<string, string>> getModuleProperty(string prefix)
         {
             Dictionary<string, Dictionary<string, string>> modules = new Dictionary<string, Dictionary<string, string>>();
-            Regex regex = new Regex("^(" + Regex.Escape(prefix) + "\\d+) (.+)$");
+            foreach (KeyValuePair<Match, string> property in PropertyLines(prefix, ".+"))
+            {
+                string id = property.Key.Groups[1].Value;
+                if (!modules.ContainsKey(id))
+                    modules.Add(id, new Dictionary<string, string>());
+                modules[id][property.Key.Groups[2].Value] = property.Value;
+            }
+            return modules;
+        }
+
+        /// <summary>
+        /// The lines named "&lt;prefix&gt;&lt;N&gt; &lt;property&gt;", trailing spaces removed: the match of the
+        /// name (group 1 the id, group 2 the property) and the line's value.
+        /// </summary>
+        private IEnumerable<KeyValuePair<Match, string>> PropertyLines(string prefix, string property)
+        {
+            Regex regex = new Regex("^(" + Regex.Escape(prefix) + "\\d+) (" + property + ")$");
             foreach (string line in mLines)
             {
                 int colon = line.IndexOf(':');
                 Match match = colon < 0 ? Match.Empty : regex.Match(line.Substring(0, colon).TrimEnd());
-                if (!match.Success)
-                    continue;
-
-                string id = match.Groups[1].Value;
-                if (!modules.ContainsKey(id))
-                    modules.Add(id, new Dictionary<string, string>());
-                modules[id][match.Groups[2].Value] = line.Substring(colon + 1);
+                if (match.Success)
+                    yield return new KeyValuePair<Match, string>(match, line.Substring(colon + 1));
             }
-            return modules;
         }
 
         /// <summary>
