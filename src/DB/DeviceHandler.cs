@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -113,12 +114,7 @@ namespace SolmeRo.DB
         /// </summary>
         public void Delete(object[] devices)
         {
-            List<object[]> rows = new List<object[]>();
-            foreach (Device dev in devices)
-            {
-                rows.Add(new object[] { dev.Id });
-            }
-            Write("DELETE FROM devices WHERE id=@p0;", rows);
+            Write("DELETE FROM devices WHERE id=@p0;", Ids(devices));
         }
 
         /// <summary>
@@ -132,12 +128,20 @@ namespace SolmeRo.DB
 
         public void clearChangedDevices(ICollection<Device> devices)
         {
+            mDBHelper.Execute("DELETE FROM tmp WHERE devId=@p0;", Ids(devices));
+        }
+
+        /// <summary>
+        /// One value set per device: its id.
+        /// </summary>
+        private static List<object[]> Ids(IEnumerable devices)
+        {
             List<object[]> rows = new List<object[]>();
             foreach (Device dev in devices)
             {
                 rows.Add(new object[] { dev.Id });
             }
-            mDBHelper.Execute("DELETE FROM tmp WHERE devId=@p0;", rows);
+            return rows;
         }
 
         private void Write(string sql, List<object[]> rows)
@@ -187,8 +191,8 @@ namespace SolmeRo.DB
                 dev.Account = row["account"].ToString();
                 dev.Pin = row["pin"].ToString();
                 dev.Vendor = row["vendor"].ToString();
-                dev.ChkTimes = row["chk_times"] == DBNull.Value ? 0 : Convert.ToInt32(row["chk_times"]);
-                dev.Online = row["online"] == DBNull.Value || Convert.ToBoolean(row["online"]);
+                dev.ChkTimes = Convert.ToInt32(row["chk_times"]);
+                dev.Online = Convert.ToBoolean(row["online"]);
                 dev.CreateTime = row["create_time"].ToString();
                 list.Add(dev);
             }
