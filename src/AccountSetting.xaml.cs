@@ -42,7 +42,7 @@ namespace SolmeRo
         private void ModifyPwd(object sender, RoutedEventArgs e)
         {
 
-            if (OldPwdPBox.Password != mMainWind.LoginUser.Password)
+            if (!mMainWind.LoginUser.CheckPassword(OldPwdPBox.Password))
             {
                 OldPwdTip.Content = "* " + Lang.GetDynamicString("strWrongPwd");
             }
@@ -65,9 +65,9 @@ namespace SolmeRo
             {
                 UserHandler uSql = new UserHandler();
                 User user = uSql.GetUserByName(mMainWind.LoginUser.Username);
-                user.Password = NewPwdPBox.Password;
+                user.Password = User.HashPassword(NewPwdPBox.Password);
                 uSql.UpdateUser(user);
-                mMainWind.LoginUser.Password = NewPwdPBox.Password;
+                mMainWind.LoginUser.Password = user.Password;
 
                 ResetModifyPwdPanel(null, null);
             }
@@ -134,7 +134,7 @@ namespace SolmeRo
                 {
                     user = new User();
                     user.Username = NewUserTBox.Text;
-                    user.Password = NewUserPwdPBox.Password;
+                    user.Password = SolmeRo.DB.User.HashPassword(NewUserPwdPBox.Password);
                     if (PriorityCBox.SelectedItem != null &&
                         (PriorityCBox.SelectedItem.ToString()).Equals(Lang.GetDynamicString("strPrioAdmin")))
                     {

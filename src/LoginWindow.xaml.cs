@@ -85,7 +85,7 @@ namespace SolmeRo
             this.userPwd.IsHitTestVisible = false;
 
             User u = new UserHandler().GetUserByName(userName.Text);
-            if (u == null || !this.userPwd.Password.Equals(u.Password))
+            if (u == null || !u.CheckPassword(this.userPwd.Password))
             {
                 this.LoginMsg.Text = Lang.GetDynamicString("strAuthenticationFailed");
                 this.LoginMsg.Visibility = System.Windows.Visibility.Visible;

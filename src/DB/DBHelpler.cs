@@ -215,12 +215,22 @@ namespace SolmeRo.DB
                     // Creation time is stored in the current culture's default format.
                     string time = DateTime.Now.ToString();
                     string sql = "INSERT INTO users (username,password,priority,create_time,allowDiscovery,allowUpgrade,allowProvision,allowReboot,allowDelLog,allowDelDev,allowGridEdit,allowSync,allowReprovision,allowPermissionEdit) "
-                    + "VALUES ('admin','admin',5,'" + time + "',1,1,1,1,1,1,1,1,1,1);";
-                    DBResult r = Execute(sql);
+                    + "VALUES ('admin',@p0,5,'" + time + "',1,1,1,1,1,1,1,1,1,1);";
+                    DBResult r = Execute(sql, new[] { new object[] { User.HashPassword("admin") } });
                     if (r.State != 200)
                         result = false;
                 }
                 else {
+                    // Passwords that an earlier start stored in plain text are stored hashed.
+                    UserHandler users = new UserHandler();
+                    foreach (User user in users.GetAllUser())
+                    {
+                        if (!User.IsHashed(user.Password))
+                        {
+                            user.Password = User.HashPassword(user.Password);
+                            users.UpdateUser(user);
+                        }
+                    }
                     // Temporary rows are cleared and the file compacted only on starts where an
                     // account already exists, never on the first start.
                     DBVacuum();

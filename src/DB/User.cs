@@ -1,3 +1,6 @@
+using System;
+using System.Security.Cryptography;
+
 namespace SolmeRo.DB
 {
     /// <summary>
@@ -28,5 +31,37 @@ namespace SolmeRo.DB
         public bool AllowSync { get; set; }
         public bool AllowReprovision { get; set; }
         public bool AllowPermissionEdit { get; set; }
+
+        /// <summary>
+        /// A password is stored as "$", a random salt, "$" and the PBKDF2 key of the password, both
+        /// in Base64: 38 characters, which the users table's CHAR(40) column holds.
+        /// </summary>
+        public static string HashPassword(string password)
+        {
+            byte[] salt = new byte[12];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create())
+                random.GetBytes(salt);
+            return HashPassword(password, salt);
+        }
+
+        private static string HashPassword(string password, byte[] salt)
+        {
+            using (Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, salt, 10000))
+                return "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(key.GetBytes(15));
+        }
+
+        public static bool IsHashed(string stored)
+        {
+            string[] parts = (stored ?? "").Split('$');
+            return parts.Length == 3 && parts[0].Length == 0 && parts[1].Length == 16 && parts[2].Length == 20;
+        }
+
+        /// <summary>
+        /// Whether password hashes to the stored Password.
+        /// </summary>
+        public bool CheckPassword(string password)
+        {
+            return IsHashed(Password) && HashPassword(password, Convert.FromBase64String(Password.Split('$')[1])) == Password;
+        }
     }
 }

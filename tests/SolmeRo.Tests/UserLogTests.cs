@@ -22,7 +22,8 @@ namespace SolmeRo.Tests
         {
             UserHandler users = new UserHandler();
             User admin = users.GetUserByName("admin");
-            Assert.Equal("admin", admin.Password);
+            Assert.True(admin.CheckPassword("admin"));
+            Assert.False(admin.CheckPassword("Admin"));
             Assert.Equal((int)User.Priorities.administrator, admin.Priority);
             Assert.True(admin.AllowPermissionEdit);
             Assert.Null(users.GetUserByName("nobody-" + Guid.NewGuid()));
