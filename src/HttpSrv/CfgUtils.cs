@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 namespace SolmeRo.HttpSrv
 {
@@ -54,8 +55,8 @@ namespace SolmeRo.HttpSrv
             SolmeRo.Config.CfgXmlUtils xutil = new SolmeRo.Config.CfgXmlUtils(file);
 
             string value = (string)xutil.GetNodeValue(node);
-            float newVal = float.Parse(value) + 0.0001f;
-            bool ret = xutil.ModifyNodeValue(node, newVal.ToString());
+            float newVal = float.Parse(value, CultureInfo.InvariantCulture) + 0.0001f;
+            bool ret = xutil.ModifyNodeValue(node, newVal.ToString(CultureInfo.InvariantCulture));
             if (ret) xutil.FormatAndSave();
             return ret;
         }

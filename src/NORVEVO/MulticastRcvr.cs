@@ -124,8 +124,15 @@ namespace SolmeRo.NORVEVO
             
             byte[] bytes = new byte[MTU];
             // Binds port 5060 on all local addresses. If another program holds the port, the
-            // SocketException is thrown on the receive thread.
-            udpClient = new UdpClient(PORT);            
+            // receive thread ends here and no multicast is received.
+            try
+            {
+                udpClient = new UdpClient(PORT);
+            }
+            catch (SocketException)
+            {
+                return;
+            }
             IPAddress multicastIp = IPAddress.Parse(MULTICAST_IP);
             // Receive overwrites this with the sender's address, which becomes the packet's
             // RemoteEndPoint.

@@ -146,12 +146,14 @@ namespace SolmeRo.NORVEVO
             if (ip == "0.0.0.0")
                 return true;
 
-            if (ip == null || broadcastIp == null)
+            IPAddress address;
+            if (ip == null || broadcastIp == null || !IPAddress.TryParse(ip, out address) || address.AddressFamily != AddressFamily.InterNetwork)
                 return false;
 
             string[] locBcast = broadcastIp.Split('.');
-            string[] subBcast = ip.Split('.');
-            // ip must have at least three dot-separated parts, or indexing throws.
+            // ip is compared by its broadcast address under the local mask, so a network wider
+            // than /16 compares alike.
+            string[] subBcast = GetCalBroadIP(ip, GetSubNetMask()).Split('.');
             if (locBcast[0] != subBcast[0] || locBcast[1] != subBcast[1] || (locBcast[2] != "255" && locBcast[2] != subBcast[2]))
             {
                 return false;

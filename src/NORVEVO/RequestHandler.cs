@@ -76,31 +76,36 @@ namespace SolmeRo.NORVEVO
 
 		private void SaveDev(Device device)
 		{
-			if (dbChg)
-			{
-				if (existDevs != null)
-					existDevs.Clear();
-				existDevs = devHandler.GetAllDevices();
-				dbChg = false;
-			}
-
 			bool be_processed = false;
-			if (existDevs != null)
+			// The stack and the multicast receiver call this at once; one refreshes the list
+			// only while no other walks it.
+			lock (updateLock)
 			{
-				foreach (Device item in existDevs)
+				if (dbChg)
 				{
-					Device d = (Device)item;
-					if (d.Mac == device.Mac)
+					if (existDevs != null)
+						existDevs.Clear();
+					existDevs = devHandler.GetAllDevices();
+					dbChg = false;
+				}
+
+				if (existDevs != null)
+				{
+					foreach (Device item in existDevs)
 					{
-						if (DeviceUtils.DeviceChange(d, device))
+						Device d = (Device)item;
+						if (d.Mac == device.Mac)
 						{
-							lock (updateLock)
+							if (DeviceUtils.DeviceChange(d, device))
 							{
-								updateDevs.Add(d);
-							}                            
+								lock (updateLock)
+								{
+									updateDevs.Add(d);
+								}                            
+							}
+							be_processed = true;
+							break;
 						}
-						be_processed = true;
-						break;
 					}
 				}
 			}
@@ -234,6 +239,7 @@ namespace SolmeRo.NORVEVO
 			String model = device.Model;
 			model = model.Replace(' ', '_');
 			model = model.Replace("/", "_");
+			model = model.Replace("\\", "_").Replace("..", "_");
 			device.Model = model;
 
             device.Account = devHandler.DefaultWebAccount;

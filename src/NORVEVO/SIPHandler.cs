@@ -327,7 +327,10 @@ namespace SolmeRo.NORVEVO
             // until SetupSipStack runs.
             if (sipStack == null)
             {
-                priorityQueue.Push(iNotify);
+                lock (queueLock)
+                {
+                    priorityQueue.Push(iNotify);
+                }
                 return;
             }
 
@@ -360,10 +363,10 @@ namespace SolmeRo.NORVEVO
             // check in SendNotify, this caps outstanding NOTIFYs at 50.
             sender.Completed += new EventHandler((object o, EventArgs args) =>
             {
-                inProcNum--;
+                Interlocked.Decrement(ref inProcNum);
             });
             sender.Start();
-            inProcNum++;
+            Interlocked.Increment(ref inProcNum);
         }
 
         private SIP_t_NameAddress GetSipUri(String addr, int port)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -50,6 +51,11 @@ namespace SolmeRo.Tests
                 Assert.NotNull(dev2);
                 Assert.Equal(Program.PhoneIp, dev2.RouteIp);
                 Assert.Equal(5070, dev2.RoutePort);
+
+                // A model that names other folders stays one folder name under configFiles.
+                string mac3 = NewMac();
+                Send(phone, Subscribe(mac3, 5070, "..\\..\\X3"), HostIp);
+                Assert.Equal("____X3", WaitForRow(mac3).Model);
             }
         }
 
@@ -106,9 +112,22 @@ namespace SolmeRo.Tests
             Program.StartSip();
             using (UdpClient phone = Phone(5073))
             {
+                // The namespace's network is a /8: 10.78.0.20 is on it, 192.168.9.20 is not.
+                Assert.True(NetworkUtil.IsSameLanNet("10.78.0.20"));
                 File.WriteAllText("routed.z", "image");
-                Device dev = new Device { Model = "X9", Mac = "00-11-22-33-44-55", Ip = "10.78.0.20", RouteIp = Program.PhoneIp, RoutePort = 5073 };
-                dev.Upgrade("routed.z");
+                File.Delete("CFG/X9/X9.cfg");
+                Device dev = new Device { Model = "X9", Mac = "00-11-22-33-44-55", Ip = "192.168.9.20", RouteIp = Program.PhoneIp, RoutePort = 5073 };
+                // The config version is written with a dot whatever the culture.
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    dev.Upgrade("routed.z");
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
 
                 string notify = Receive(phone, "application/url");
                 HttpSrvCtrl srv = HttpSrvCtrl.GetInstance();
@@ -117,6 +136,7 @@ namespace SolmeRo.Tests
                 Assert.EndsWith("\r\n\r\n" + url + "CFG/X9/001122334455.cfg", notify);
                 Assert.Equal("image", File.ReadAllText("CFG/X9/routed.z"));
                 Assert.Equal(url + "CFG/X9/routed.z", new CfgXmlUtils("CFG/X9/X9.cfg").GetNodeValue("AUTOUPDATE_CONFIG_MODULE/Auto_Image_Url"));
+                Assert.Equal("1.0001", new CfgXmlUtils("CFG/X9/X9.cfg").GetNodeValue("version"));
             }
         }
 
@@ -124,12 +144,12 @@ namespace SolmeRo.Tests
         public void MulticastNotifyReachesTheBroadcastAddress()
         {
             SIPHandler sip = Program.StartSip();
-            using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Parse("10.77.0.255"), 5060)))
+            using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Parse("10.255.255.255"), 5060)))
             {
                 Assert.True(sip.MulticastNotify());
                 string notify = Receive(listener, "check-online");
                 Assert.NotNull(notify);
-                Assert.StartsWith("NOTIFY sip:0000@10.77.0.255:5060 SIP/2.0\r\n", notify);
+                Assert.StartsWith("NOTIFY sip:0000@10.255.255.255:5060 SIP/2.0\r\n", notify);
                 Assert.Contains("\r\nEvent: check-online; server=\"" + HostIp + ":5060\"\r\n", notify);
             }
         }
@@ -172,7 +192,7 @@ namespace SolmeRo.Tests
         /// <summary>
         /// A SUBSCRIBE as a phone sends it, with the ua-profile fields RequestHandler reads.
         /// </summary>
-        private static string Subscribe(string mac, int port)
+        private static string Subscribe(string mac, int port, string model = "X3")
         {
             string phone = Program.PhoneIp + ":" + port;
             return "SUBSCRIBE sip:" + mac + "@" + HostIp + ":5060 SIP/2.0\r\n"
@@ -182,7 +202,7 @@ namespace SolmeRo.Tests
                 + "Call-ID: " + mac + "@" + Program.PhoneIp + "\r\n"
                 + "CSeq: 1 SUBSCRIBE\r\n"
                 + "Contact: <sip:1001@" + phone + ">\r\n"
-                + "Event: ua-profile;model=X3;version=2.0.1;displayname=\"Desk 1\";number=1001\r\n"
+                + "Event: ua-profile;model=" + model + ";version=2.0.1;displayname=\"Desk 1\";number=1001\r\n"
                 + "Content-Length: 0\r\n\r\n";
         }
 
