@@ -164,12 +164,14 @@ namespace SolmeRo.CURL
                             // while another thread is writing it.
                             lock (this.fileLock)
                             {
+                                bool written = false;
                                 using (FileStream fs = new FileStream(fName, FileMode.Create, FileAccess.Write, FileShare.Write))
                                 {
                                     try
                                     {
                                         byte[] buffer = Encoding.GetEncoding("utf-8").GetBytes(data);
                                         fs.Write(buffer, 0, buffer.Length);
+                                        written = true;
                                     }
                                     catch
                                     {
@@ -177,8 +179,10 @@ namespace SolmeRo.CURL
                                 }
 
                                 // Runs after the using block has closed the stream, so the parser
-                                // sees the complete file.
-                                new DevCfgHunter(fName).Fetch(device);
+                                // sees the complete file; a file that could not be written is not
+                                // parsed.
+                                if (written)
+                                    new DevCfgHunter(fName).Fetch(device);
                             }
                             break;
                         }

@@ -17,6 +17,7 @@ namespace SolmeRo.CURL
         private string headContent = null;
         private Device mDevice = null;
         private Share mShare = null;
+        private Decoder dataDecoder = Encoding.UTF8.GetDecoder();
 
         public CURLPerformer(Share share, Device device)
         {
@@ -106,6 +107,7 @@ namespace SolmeRo.CURL
             // The progress callback is attached only for the upload step, so the probe and login
             // requests do not touch UpgradeProgress.
             easy.SetOpt(CURLoption.CURLOPT_PROGRESSFUNCTION, progressFun);
+            easy.SetOpt(CURLoption.CURLOPT_NOPROGRESS, false);
             easy.SetOpt(CURLoption.CURLOPT_HTTPPOST, mpForm);
             mDevice.UpgradeState = CURLConfig.UpgradeState.UPLOADING;
             this.CleanData();
@@ -132,6 +134,7 @@ namespace SolmeRo.CURL
         {
             this.dataContent = null;
             this.headContent = null;
+            this.dataDecoder.Reset();
         }
 
         /// <summary>
@@ -217,9 +220,8 @@ namespace SolmeRo.CURL
             }
             else
             {
-                // dataContent can still be null here if the body was empty, and the Clone call
-                // would then throw.
-                string buff = dataContent.Clone().ToString();
+                // dataContent is still null when the body was empty.
+                string buff = dataContent == null ? string.Empty : dataContent.Clone().ToString();
                 Logout(easy, url);   // logout
                 easy.Cleanup();
                 return buff;
@@ -304,9 +306,10 @@ namespace SolmeRo.CURL
 
         private int DataWriter(byte[] buffer, int size, int nmemb, object userData)
         {
-            // Each chunk is decoded alone, so a multi-byte UTF-8 character split across two chunks
-            // is garbled.
-            this.dataContent += UTF8Encoding.UTF8.GetString(buffer);
+            // The decoder keeps the bytes of a UTF-8 character split across two chunks.
+            char[] chars = new char[dataDecoder.GetCharCount(buffer, 0, buffer.Length)];
+            dataDecoder.GetChars(buffer, 0, buffer.Length, chars, 0);
+            this.dataContent += new string(chars);
             return size * nmemb;
         }
 

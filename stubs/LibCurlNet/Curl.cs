@@ -49,6 +49,7 @@ namespace SeasideResearch.LibCurlNet
         CURLOPT_POSTFIELDSIZE,
         CURLOPT_HTTPGET,
         CURLOPT_SHARE,
+        CURLOPT_NOPROGRESS,
     }
 
     public enum CURLSHoption
@@ -301,6 +302,7 @@ namespace SeasideResearch.LibCurlNet
         private HeaderFunction mHeader = null;
         private object mHeaderData = null;
         private ProgressFunction mProgress = null;
+        private bool mNoProgress = true;
         private bool mCookieEngine = false;
         private CookieContainer mCookies = new CookieContainer();
         private bool mFollow = false;
@@ -352,6 +354,9 @@ namespace SeasideResearch.LibCurlNet
                 case CURLoption.CURLOPT_PROGRESSFUNCTION:
                     mProgress = (ProgressFunction)parameter;
                     break;
+                case CURLoption.CURLOPT_NOPROGRESS:
+                    mNoProgress = Convert.ToBoolean(parameter);
+                    break;
                 case CURLoption.CURLOPT_COOKIEFILE:
                 case CURLoption.CURLOPT_COOKIEJAR:
                     mCookieEngine |= parameter != null;
@@ -366,8 +371,9 @@ namespace SeasideResearch.LibCurlNet
         }
 
         /// <summary>
-        /// One transfer with the options set so far. The progress callback, when set, is told the
-        /// upload's total and sent bytes after each block of a request body.
+        /// One transfer with the options set so far. The progress callback, when set and switched
+        /// on with CURLOPT_NOPROGRESS false, is told the upload's total and sent bytes after each
+        /// block of a request body.
         /// </summary>
         public CURLcode Perform()
         {
@@ -520,7 +526,7 @@ namespace SeasideResearch.LibCurlNet
             return done =>
             {
                 TimeLeft(clock);
-                if (mProgress != null)
+                if (mProgress != null && !mNoProgress)
                     mProgress(null, 0, 0, total, done);
             };
         }

@@ -40,6 +40,13 @@ namespace SolmeRo.Tests
                 dev.GetConfig();
                 Assert.True(WaitFor(() => row().Name == DisplayName && row().Sip == Number));
             }
+
+            // An empty config still ends with the logout.
+            using (FakePhone phone = new FakePhone { ConfigBody = "" })
+            {
+                dev.GetConfig();
+                Assert.True(WaitFor(() => phone.Posts().Contains("DefaultLogout=Logout")));
+            }
         }
 
         [Fact]
@@ -135,6 +142,10 @@ namespace SolmeRo.Tests
             private readonly HttpListener listener = new HttpListener();
             private readonly List<string> posts = new List<string>();
 
+            public string ConfigBody = "<?xml version=\"1.0\" encoding=\"utf-8\"?><sysConf><SIP_CONFIG_MODULE><SIP_Account_List>"
+                + "<SIP_Account_Entry><Display_Name>" + DisplayName + "</Display_Name><Phone_Number>" + Number
+                + "</Phone_Number></SIP_Account_Entry></SIP_Account_List></SIP_CONFIG_MODULE></sysConf>";
+
             public FakePhone()
             {
                 listener.Prefixes.Add("http://" + Program.PhoneIp + ":80/");
@@ -170,9 +181,7 @@ namespace SolmeRo.Tests
                     string answer = "<html><form>login</form></html>";
                     if (request.HttpMethod == "GET" && request.Url.AbsolutePath == "/config.xml")
                     {
-                        answer = "<?xml version=\"1.0\" encoding=\"utf-8\"?><sysConf><SIP_CONFIG_MODULE><SIP_Account_List>"
-                            + "<SIP_Account_Entry><Display_Name>" + DisplayName + "</Display_Name><Phone_Number>" + Number
-                            + "</Phone_Number></SIP_Account_Entry></SIP_Account_List></SIP_CONFIG_MODULE></sysConf>";
+                        answer = ConfigBody;
                     }
                     else if (request.HttpMethod == "GET")
                     {
