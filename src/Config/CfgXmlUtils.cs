@@ -193,7 +193,7 @@ namespace SolmeRo.Config
                     {
                         if (xn.ChildNodes != null)
                         {
-                            if (xn.ChildNodes.Count >= 1)
+                            if (xn.ChildNodes.Count > 1)
                             {
                                 foreach (XmlNode node in xn.ChildNodes)
                                 {
@@ -454,8 +454,8 @@ namespace SolmeRo.Config
                         lastNode = rootNode.SelectSingleNode(tmpNodeStr);
                     }
                 }
-                /* elements that has no child can't be changed */
-                else if (xn != null && xn.ChildNodes != null && xn.ChildNodes.Count == 1)
+                /* elements that have several children can't be changed */
+                else if (xn != null && xn.ChildNodes != null && xn.ChildNodes.Count <= 1)
                 {
                     xn.InnerText = value;
                 }

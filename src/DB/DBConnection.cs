@@ -42,11 +42,9 @@ namespace SolmeRo.DB
                 conn.Open();
                 return conn;
             }
-            catch
+            catch (Exception e)
             {
-                // Any failure to open is turned into a NullReferenceException, and the cause is
-                // lost.
-                throw new NullReferenceException("Create SQLiteConnection Fail.");
+                throw new InvalidOperationException("Create SQLiteConnection Fail.", e);
             }
         }
 

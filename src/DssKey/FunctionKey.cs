@@ -12,5 +12,11 @@ namespace SolmeRo.DssKey
         public string Title { get; set; }
         public string Sip { get; set; }
         public string Subtype { get; set; }
+
+        /// <summary>
+        /// The subtype code the config file gave, kept so a code whose display text another code
+        /// shares is saved back as it was.
+        /// </summary>
+        public string SubtypeCode { get; set; }
     }
 }

@@ -54,8 +54,7 @@ namespace SolmeRo.DssKey
             typeVals.Add(3, Lang.GetDynamicString("strKeyEvent"));
 
             // Config subtype code to display text. Both "f" and "fb" show as strSpeedDial, so
-            // turning that text back into a code cannot tell them apart; getValueByKey takes
-            // whichever FirstOrDefault meets first.
+            // getValueByKey keeps the code a key was loaded with while its text is unchanged.
             subtypeVals = new Dictionary<string, string>();
             subtypeVals.Add("", Lang.GetDynamicString("strNone"));
             subtypeVals.Add("f", Lang.GetDynamicString("strSpeedDial"));
@@ -153,6 +152,7 @@ namespace SolmeRo.DssKey
                         if (subtypeVals.ContainsKey(data.Substring(at + 1)))
                         {
                             funKey.Subtype = subtypeVals[data.Substring(at + 1)];
+                            funKey.SubtypeCode = data.Substring(at + 1);
                         }
                     }
                 
@@ -211,7 +211,8 @@ namespace SolmeRo.DssKey
                     // strNone drops the "/" part.
                     if (!funKey.Subtype.Trim().ToString().Equals(Lang.GetDynamicString("strNone")))
                     {
-                        string subType = subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key.ToString();
+                        string subType = funKey.SubtypeCode != null && subtypeVals[funKey.SubtypeCode] == funKey.Subtype
+                            ? funKey.SubtypeCode : subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key.ToString();
                         data = funKey.Value + "@" + sip + "/" + subType;
                     }
                     else

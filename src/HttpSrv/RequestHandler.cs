@@ -69,7 +69,7 @@ namespace SolmeRo.HttpSrv
 			if (file.Contains("cfg"))
 			{
 				String[] seps = file.Split('/');
-				if (seps[0] == "CFG")
+				if (seps[0] == "CFG" && seps.Length > 2)
 				{
 					file = seps[0] + "/" + seps[1] + "/" + seps[1] + ".cfg";
 					name = seps[2];

@@ -58,7 +58,7 @@ namespace SolmeRo.Tests
             foreach (ConfigItem item in sys.GetXmlNode("Common/Account").ItemList)
                 account.AppendFormat("<{0}>{1}</{0}>", item.NameInConfig, AccountValue(item));
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><Config>"
-                + "<PHONE_CONFIG_MODULE><Language>0</Language><Select_Your_Tone>0</Select_Your_Tone>"
+                + "<PHONE_CONFIG_MODULE><Language>0</Language><Select_Your_Tone></Select_Your_Tone>"
                 + "<Menu_Password>123</Menu_Password></PHONE_CONFIG_MODULE>"
                 + "<TIME_CONFIG_MODULE><Time_Zone>12</Time_Zone></TIME_CONFIG_MODULE>"
                 + "<NET_CONFIG_MODULE><WAN_Mode>DHCP</WAN_Mode><WAN_IP>0.0.0.0</WAN_IP>"
@@ -73,6 +73,7 @@ namespace SolmeRo.Tests
                 + "<Dial_Plan_Entry><ID>Item1</ID><Rule>old1</Rule></Dial_Plan_Entry>"
                 + "<Dial_Plan_Entry><ID>Item2</ID><Rule>old2</Rule></Dial_Plan_Entry>"
                 + "<Dial_Plan_Entry><ID>Item3</ID><Rule>old3</Rule></Dial_Plan_Entry>"
+                + "<Dial_Plan_Entry><Rule>old4</Rule></Dial_Plan_Entry>"
                 + "</Dial_Plan_List></DIALPLAN_CONFIG_MODULE></Config>";
         }
 
@@ -250,7 +251,7 @@ namespace SolmeRo.Tests
             string rule = sys.GetXmlNode("Common/DialPlan/DialPlanListRule").NameInConfig;
 
             CfgXmlUtils xml = new CfgXmlUtils(xmlTemplate);
-            Assert.Equal(new[] { "old1", "old2", "old3" }, xml.GetXmlNode(entryPath, rule));
+            Assert.Equal(new[] { "old1", "old2", "old3", "old4" }, xml.GetXmlNode(entryPath, rule));
             AdvanceCfg adv = new AdvanceCfg { TemplateFilePath = xmlTemplate };
             adv.ApplyCommCfg2File(AdvancedItems(), xml);
             adv.ApplyDialPlanCfg2File(true, Rules("9xx", "0xx"), entryPath, xml);
