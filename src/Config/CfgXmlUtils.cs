@@ -479,6 +479,9 @@ namespace SolmeRo.Config
             settings.NewLineHandling = NewLineHandling.Replace;
             settings.NewLineChars = "\r\n";
 
+            // A file that did not load, such as a text config, is left as it is.
+            if (xmlDoc == null)
+                return;
             using (XmlWriter xmlWriter = XmlWriter.Create(xmlFile, settings))
             {
                 xmlDoc.Save(xmlWriter);
@@ -500,6 +503,8 @@ namespace SolmeRo.Config
             settings.Indent = true;
             settings.NewLineHandling = NewLineHandling.Replace;
             settings.NewLineChars = "\r\n";
+            if (xmlDoc == null)
+                return;
             using (XmlWriter xmlWriter = XmlWriter.Create(xmlFile, settings))
             {
                 xmlDoc.Save(xmlWriter);

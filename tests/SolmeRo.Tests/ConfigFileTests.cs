@@ -288,6 +288,11 @@ namespace SolmeRo.Tests
             txt = new CfgTxtUtils(txtTemplate);
             Assert.Equal(header + 1, txt.getPosition(Line("Item1 Rule", "5xx")));
             Assert.Equal(1, txt.AmountStartWith("Item"));
+
+            // A text device file under an XML template, as Finish meets it, is left as it is.
+            string text = File.ReadAllText(txtTemplate);
+            new AdvanceCfg().ApplyCommCfg2File(AdvancedItems(), new CfgXmlUtils(txtTemplate));
+            Assert.Equal(text, File.ReadAllText(txtTemplate));
         }
 
         [Fact]
