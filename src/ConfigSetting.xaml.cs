@@ -17,7 +17,7 @@ namespace SolmeRo
         private const string SYS_CFG_FILE = "_sys/sysCfg.xml";
         private CfgXmlUtils mLocalCfg = null;
         private DeviceHandler mDevHandler = null;
-        private List<ConfigItem> modelItemList = null;
+        private List<ConfigItem> modelItemList = new List<ConfigItem>();
         /// <summary>
         /// The model list, the combo box items and the file's Model nodes are kept index-aligned;
         /// every add and remove must touch all of them in the same order.
@@ -41,8 +41,8 @@ namespace SolmeRo
 
         private void prepareParameter()
         {
-            // When the Model node or its item list is missing, modelItemList stays null, so later
-            // save, change and edit handlers that use it assume a non-empty config.
+            // When the Model node or its item list is missing, modelItemList stays empty, and the
+            // first save creates the node.
             ConfigNode modelNode = mLocalCfg.GetXmlNode("Model");
             if (modelNode != null && modelNode.ItemList != null)
             {

@@ -342,10 +342,12 @@ namespace SolmeRo
             // Prepare According the existed file
 
             string timeZoneProp = "TimeZone";
+            // Set again below when this template is a new-platform text file.
+            mIsNewPlatform = false;
             //check the config selected ,xml or txt--
             CfgXmlUtils cfgUtils = null;
             CfgTxtUtils cfgUtilsTxt = null;
-            if (Path.GetExtension(mWindow.TemplateFilePath).Equals(".xml"))
+            if (Path.GetExtension(mWindow.TemplateFilePath).ToLower().Equals(".xml"))
             {
                 mIsXml = true;
                 try

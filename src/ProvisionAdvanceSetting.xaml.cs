@@ -319,9 +319,8 @@ namespace SolmeRo
             NetworkApply();
             DialPlanApply();
             AccountApply();
-            // Function keys are saved on every apply, whether or not the DSS Modify box is
-            // checked.
-            saveFunKeyXml();
+            if (ModifyDssKeyCBox.IsChecked == true)
+                saveFunKeyXml();
             if (mIsXml)
             {
                 mAdvanceCfg.ApplyCommCfg2File(mAdvanceCfg.CommCfgItemList, cfgXmlUtils);
@@ -335,9 +334,11 @@ namespace SolmeRo
 
             BtnApply.IsEnabled = false;
             Cursor = System.Windows.Input.Cursors.Arrow;
-            // The short pause happens after the save, just before the window closes.
+            // The short pause happens after the save, just before the window closes; called from
+            // Back or from closing, the window is closed by them.
             Thread.Sleep(500);
-            Close();
+            if (sender != null)
+                Close();
         }
 
         private void NetworkApply()

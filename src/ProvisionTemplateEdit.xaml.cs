@@ -246,8 +246,7 @@ namespace SolmeRo
 
             CfgXmlUtils xmlUtil = null;
             CfgTxtUtils txtUtil = null;
-            // The comparison is case-sensitive, so a ".XML" file is handled as text.
-            if (Path.GetExtension(mWindow.TemplateFilePath).Equals(".xml"))
+            if (Path.GetExtension(mWindow.TemplateFilePath).ToLower().Equals(".xml"))
             {
                 mIsXml = true;
                 try
