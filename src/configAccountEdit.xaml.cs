@@ -58,6 +58,7 @@ namespace SolmeRo
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
+            mWindow.Unloaded -= OnUnloaded;
             AccountGrid.Rows.CollapseAll();
             AccountGrid.Columns.Clear();
             AccountGrid.ItemsSource = null;
@@ -246,18 +247,9 @@ namespace SolmeRo
                 {
                     // The row of cell represents a data item ?
                     Account account = cell.Row.DataItem as Account;
-                    // A selected cell with no Account behind it empties the whole list and sets
-                    // the count to zero.
+                    // A selected cell with no Account behind it has no values to clear.
                     if (account == null)
-                    {
-                        accountList.Clear();
-                        if (view != null)
-                            view.Refresh();
-                        mFileAmount = 0;
-                        FileAmountTBox.Text = mFileAmount.ToString();
-                        this.Cursor = Cursors.Arrow;
-                        return;
-                    }
+                        continue;
 
                     // Columns are matched by their localized header text, so these keys must match
                     // the XAML headers.
@@ -434,13 +426,15 @@ namespace SolmeRo
                 var fileNames = dialog.FileName;
                 try
                 {
-                    // The size check reads the stream length; if opening fails the size stays 0,
-                    // the error is shown and the import still goes on.
-                    fileSize = dialog.OpenFile().Length;
+                    // The size check reads the stream length; if opening fails the error is shown
+                    // and nothing is imported.
+                    using (Stream stream = dialog.OpenFile())
+                        fileSize = stream.Length;
                 }
                 catch
                 {
                     UMessageBox.show(Lang.GetDynamicString("strImportFail"));
+                    return;
                 }
 
                 // Files of 100,000,000 bytes or more are refused before parsing.
@@ -453,11 +447,13 @@ namespace SolmeRo
                     // names are listed and the grid is left as it was.
                     if (repList.Count == 0)
                     {
-                        // The imported list replaces the grid source, but the view from the
-                        // constructor still refers to the old list.
-                        accountList = excelHelper.toAccountList(data);
-                        if (accountList != null)
+                        // The imported list replaces the grid source and the view; a file that
+                        // could not be read leaves both as they were.
+                        List<Account> imported = excelHelper.toAccountList(data);
+                        if (imported != null)
                         {
+                            accountList = imported;
+                            view = CollectionViewSource.GetDefaultView(accountList);
                             AccountGrid.ItemsSource = accountList;
                             FileAmountTBox.Text = accountList.Count + "";
                         }

@@ -40,7 +40,7 @@ namespace SolmeRo
         private ICollection<Device> devList = null;
         /// <summary>
         /// While true, the Delete key edits cell text instead of deleting rows; cleared when a menu
-        /// action ends the edit.
+        /// action ends the edit or the row is committed.
         /// </summary>
         private bool editing = false;    //正在编辑表格标志
 
@@ -241,6 +241,9 @@ namespace SolmeRo
 
         private void updateDevices()
         {
+            // A tick queued before the page unloaded does nothing.
+            if (!IsLoaded)
+                return;
             if (devList == null || devList.Count == 0 || devHandler == null)
             {
                 OnLoaded(null, null);
@@ -606,6 +609,7 @@ namespace SolmeRo
         //for配置界面表格行修改后保存
         private void OnCommittedRowEdit(object sender, C1.WPF.DataGrid.DataGridCellEventArgs e)
         {
+            editing = false;
             //未对设备进行修改
             if (mOldDevice.ToString().Equals(mCurDevice.ToString()))
                 return;

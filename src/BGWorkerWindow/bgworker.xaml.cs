@@ -45,8 +45,11 @@ namespace SolmeRo.BGWorkerWindow
             if (e.Error == null && e.Cancelled == false)
             {
                 mResualt = true;
-                this.Close();
             }
+            // Failed or cancelled work closes the window as well, unless Cancel already closed
+            // it, and show returns false.
+            if (this.IsVisible)
+                this.Close();
         }
 
         private void UpdateProgress(object sender, ProgressChangedEventArgs e)

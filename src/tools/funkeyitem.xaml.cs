@@ -54,9 +54,13 @@ namespace SolmeRo.tools
             NameTBox.Text = _funKey.Title;
             ValueTBox.Text = _funKey.Value;
 
-            foreach (KeyValuePair<int, string> kv in _typeVals)
+            // Loaded again when shown again: the types and handlers are added once.
+            if (TypeCBox.Items.Count == 0)
             {
-                TypeCBox.Items.Add(kv.Value);
+                foreach (KeyValuePair<int, string> kv in _typeVals)
+                {
+                    TypeCBox.Items.Add(kv.Value);
+                }
             }
             TypeCBox.Text = _funKey.Type;
 
@@ -70,6 +74,9 @@ namespace SolmeRo.tools
 
             SetItemStyle();
 
+            NameTBox.TextChanged -= this.TextChanged;
+            ValueTBox.TextChanged -= this.TextChanged;
+            SubtypeCBox.SelectionChanged -= this.SelectionChanged;
             NameTBox.TextChanged += this.TextChanged;
             ValueTBox.TextChanged += this.TextChanged;
             SubtypeCBox.SelectionChanged += this.SelectionChanged;

@@ -156,14 +156,15 @@ namespace SolmeRo.tools {
                     btn.Visibility = Visibility.Collapsed;
                 }
 				// 显示可用的按钮
-				for (int i = 2; i < _totalPage; i++) {
+				for (int i = 0; i < _totalPage; i++) {
 					var btn = BtnList[i];
 					btn.Visibility = Visibility.Visible;
 				}
             }
             else {
-                // Button five may have been collapsed by an earlier small total.
-                BtnList[4].Visibility = Visibility.Visible;
+                // Buttons may have been collapsed by an earlier small total.
+                foreach (Button btn in BtnList)
+                    btn.Visibility = Visibility.Visible;
                 //当前页大于2时要向左偏移
                 if(_currentPage - 2 > 1) {
                     // The five buttons centre on the current page, e.g. page 6 of 20 shows 4 to 8.
