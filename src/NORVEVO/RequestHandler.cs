@@ -98,10 +98,7 @@ namespace SolmeRo.NORVEVO
 						{
 							if (DeviceUtils.DeviceChange(d, device))
 							{
-								lock (updateLock)
-								{
-									updateDevs.Add(d);
-								}                            
+								updateDevs.Add(d);
 							}
 							be_processed = true;
 							break;
