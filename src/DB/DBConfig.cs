@@ -51,7 +51,7 @@ namespace SolmeRo.DB
         /// The tmp table holds the ids of devices inserted or updated since it was last cleared.
         /// The UNIQUE constraint on devId keeps at most one row per device.
         /// </summary>
-        static String TABLE_CHNAGED_DEVICES = "CREATE TABLE IF NOT EXISTS tmp "
+        static String TABLE_CHANGED_DEVICES = "CREATE TABLE IF NOT EXISTS tmp "
         + "(id INTEGER PRIMARY KEY AUTOINCREMENT,"
         + "devId INTERGER NOT NULL UNIQUE)";
 
@@ -102,7 +102,7 @@ namespace SolmeRo.DB
         public static String[] tables = {TABLE_USERS, 
                                          TABLE_DEVICES, 
                                          TABLE_LOGS,
-                                         TABLE_CHNAGED_DEVICES,
+                                         TABLE_CHANGED_DEVICES,
                                          DEVICE_TRIGGERS_DELETE,
                                          DEVICE_TRIGGERS_INSERT,
                                          DEVICE_TRIGGERS_UPDATE,

@@ -46,7 +46,7 @@ namespace SolmeRo.DB
             return dbHelper;
         }
 
-        public bool ExecuteTranscation(string[] sqls)
+        public bool ExecuteTransaction(string[] sqls)
         {
             bool result = true;
             SQLiteConnection conn = GetConnection();
@@ -107,9 +107,9 @@ namespace SolmeRo.DB
                     // Rows must expect null.
                     if (sdr.FieldCount > 0)
                     {
-                        DataTable tdb = new DataTable();
-                        tdb.Load(sdr);
-                        dbResult.DataTable = tdb;
+                        DataTable table = new DataTable();
+                        table.Load(sdr);
+                        dbResult.DataTable = table;
                     }
                     dbResult.State = 200;
                     sdr.Close();
@@ -206,7 +206,7 @@ namespace SolmeRo.DB
 
             // Table creation must succeed as one transaction before the users table is queried;
             // otherwise the whole result is false and nothing else runs.
-            if (result = ExecuteTranscation(DBConfig.tables))
+            if (result = ExecuteTransaction(DBConfig.tables))
             {
 
                 //当无管理员账户时,创建一个管理员账户
@@ -266,12 +266,12 @@ namespace SolmeRo.DB
             get { return _state; }
             set { _state = value; }
         }
-        private DataTable _tdb;
+        private DataTable _table;
 
         public DataTable DataTable
         {
-            get { return _tdb; }
-            set { _tdb = value; }
+            get { return _table; }
+            set { _table = value; }
         }
 
 

@@ -36,7 +36,7 @@ namespace SolmeRo.DB
                     sqlList.Add(sql);
                 }
                 // All deletes run as one transaction, so they all succeed or all fail.
-                return this.mDBHelper.ExecuteTranscation(sqlList.ToArray());
+                return this.mDBHelper.ExecuteTransaction(sqlList.ToArray());
             }
             return false;
         }
@@ -47,7 +47,7 @@ namespace SolmeRo.DB
             string sql = "INSERT INTO logs (user, action, remark) VALUES ('" + Escape(log.Operater) + "','" + Escape(log.Action) + "','" + Escape(log.Remark) + "');";
             DBResult ret = this.mDBHelper.Execute(sql);
             // A State of 200 means success.
-            return ret.State == 200 ? true : false;
+            return ret.State == 200;
         }
 
         public void AddLogs(List<LogInfo> list)
@@ -60,14 +60,14 @@ namespace SolmeRo.DB
                 string sql = "INSERT INTO logs (user, action, remark) VALUES ('" + Escape(log.Operater) + "','" + Escape(log.Action) + "','" + Escape(log.Remark) + "');";
                 strList.Add(sql);
             }
-            this.mDBHelper.ExecuteTranscation(strList.ToArray());
+            this.mDBHelper.ExecuteTransaction(strList.ToArray());
         }
 
         public bool UpdateLog(LogInfo log)
         {
             string sql = "UPDATE logs SET remark='" + Escape(log.Remark) + "' WHERE id=" + log.Id + ";";
             DBResult ret = this.mDBHelper.Execute(sql);
-            return ret.State == 200 ? true : false;
+            return ret.State == 200;
         }
 
         /// <summary>
