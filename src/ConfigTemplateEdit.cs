@@ -55,7 +55,7 @@ namespace SolmeRo
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             NextBtn.IsEnabled = false;
-            AdvanceBtn.IsEnabled = FilePathTBox.Text.Length > 0 ? true : false;
+            AdvanceBtn.IsEnabled = FilePathTBox.Text.Length > 0;
             PrevBtn.IsEnabled = GoBackEnable;
 
             try
@@ -65,7 +65,7 @@ namespace SolmeRo
             }
             catch (Exception ex)
             {
-                UMessageBox.show(ex.Message.ToString());
+                UMessageBox.show(ex.Message);
                 return;
             }
 
@@ -321,7 +321,7 @@ namespace SolmeRo
                 }
                 catch (Exception ex)
                 {
-                    UMessageBox.show(ex.Message.ToString());
+                    UMessageBox.show(ex.Message);
                 }
             }
         }
@@ -531,7 +531,7 @@ namespace SolmeRo
             }
 
             mAdvanceCfg = new AdvanceCfg();
-            mAdvanceCfg.TemplateFilePath = mWindow.TemplateFilePath; ;
+            mAdvanceCfg.TemplateFilePath = mWindow.TemplateFilePath;
             mAdvanceCfg.SysConfigPath = mWindow.SysConfigPath;
             mAdvanceCfg.DirConfigFiles = mWindow.DirConfigFiles;
             ProvisionAdvancePage advanceDialog = new ProvisionAdvancePage(mAdvanceCfg);

@@ -23,7 +23,7 @@ namespace SolmeRo
         private void TextBoxFocusOff(object sender, System.Windows.RoutedEventArgs e)
         {
             System.Windows.Controls.TextBox tbox = (System.Windows.Controls.TextBox)sender;
-            if (tbox.Text.ToString() == Lang.GetDynamicString("strLoginName") || tbox.Text.Length == 0)
+            if (tbox.Text == Lang.GetDynamicString("strLoginName") || tbox.Text.Length == 0)
             {
                 tbox.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFACACAC"));
                 tbox.Text = Lang.GetDynamicString("strLoginName");
@@ -33,7 +33,7 @@ namespace SolmeRo
         private void TextBoxFocusOn(object sender, System.Windows.RoutedEventArgs e)
         {
             System.Windows.Controls.TextBox tbox = (System.Windows.Controls.TextBox)sender;
-            if (tbox.Text.ToString() == Lang.GetDynamicString("strLoginName"))
+            if (tbox.Text == Lang.GetDynamicString("strLoginName"))
             {
                 tbox.Clear();
                 tbox.Foreground = System.Windows.Media.Brushes.Black;
@@ -59,7 +59,7 @@ namespace SolmeRo
 
         private void Login(object sender, System.Windows.RoutedEventArgs e)
         {           
-            if (this.userName.Text.Length == 0 || this.userName.Text.ToString() == Lang.GetDynamicString("strLoginName"))
+            if (this.userName.Text.Length == 0 || this.userName.Text == Lang.GetDynamicString("strLoginName"))
             {
                 this.LoginMsg.Text = Lang.GetDynamicString("strInputUser");
                 this.LoginMsg.Visibility = System.Windows.Visibility.Visible;

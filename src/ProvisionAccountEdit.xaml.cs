@@ -140,7 +140,7 @@ namespace SolmeRo
                     // The file name is the formatted MAC. Two accounts with the same MAC write the
                     // same file, and the later one replaces the earlier one because the copy
                     // overwrites.
-                    mac = DeviceUtils.MacFormat(item.Dev.Mac.Clone().ToString());
+                    mac = DeviceUtils.MacFormat(item.Dev.Mac);
                     destFile = subPath + "/" + mac + ".cfg";
                     File.Copy(mTemplateFilePath, destFile, true);
                     item.Dev.ConfigPath = destFile;

@@ -105,7 +105,7 @@ namespace SolmeRo
             }
             catch (Exception ex)
             {
-                UMessageBox.show(ex.Message.ToString());
+                UMessageBox.show(ex.Message);
             }
         }
 

@@ -62,7 +62,7 @@ namespace SolmeRo
             }
             catch (Exception ex)
             {
-                UMessageBox.show( ex.Message.ToString());
+                UMessageBox.show( ex.Message);
             }
         }
 
@@ -200,7 +200,7 @@ namespace SolmeRo
                 }
                 catch (Exception ex)
                 {
-                    UMessageBox.show(ex.Message.ToString());
+                    UMessageBox.show(ex.Message);
                     return;
                 }
                 // This overwrites the path that TextChanged set, so from here on all edits go to
@@ -451,7 +451,7 @@ namespace SolmeRo
                     }
                     // A device's config file is named after its formatted MAC address, inside a
                     // folder named after its model.
-                    ConFileName = DeviceUtils.MacFormat(item.Dev.Mac.Clone().ToString());
+                    ConFileName = DeviceUtils.MacFormat(item.Dev.Mac);
                     configFilePath = tmp + "/" + ConFileName + ".cfg";
                     item.Dev.ConfigPath = configFilePath;
                 }

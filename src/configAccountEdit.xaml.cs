@@ -463,7 +463,7 @@ namespace SolmeRo
                         string msg = null;
                         foreach (string str in repList)
                         {
-                            msg += "            " + Lang.GetDynamicString("strFileName") + ": " + str.ToString() + ", "
+                            msg += "            " + Lang.GetDynamicString("strFileName") + ": " + str + ", "
                                  + Lang.GetDynamicString("strRepFileTips") + "\n";
                         }
                         UMessageBox.show(Lang.GetDynamicString("strRepeatFileName"), msg, Lang.GetDynamicString("strOk"));

@@ -84,7 +84,7 @@ namespace SolmeRo
                 user.AllowProvision = GetCheckedState(ProvisionChkBox);
                 user.AllowReboot = GetCheckedState(RebootChkBox);
                 user.AllowDelLog = GetCheckedState(DelLogChkBox);
-                user.AllowDelDev = GetCheckedState(DelDevChkBox); ;
+                user.AllowDelDev = GetCheckedState(DelDevChkBox);
                 user.AllowGridEdit = GetCheckedState(EditDevChkBox);
                 user.AllowSync = GetCheckedState(SyncChkBox);
                 user.AllowReprovision = GetCheckedState(ReprovisionChkBox);

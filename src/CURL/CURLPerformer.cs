@@ -221,7 +221,7 @@ namespace SolmeRo.CURL
             else
             {
                 // dataContent is still null when the body was empty.
-                string buff = dataContent == null ? string.Empty : dataContent.Clone().ToString();
+                string buff = dataContent == null ? string.Empty : dataContent;
                 Logout(easy, url);   // logout
                 easy.Cleanup();
                 return buff;

@@ -103,7 +103,7 @@ namespace SolmeRo.Config
                 {
                     if (xn.Attributes["nameInConfig"] != null)
                     {
-                        node.NameInConfig = xn.Attributes["nameInConfig"].Value.ToString();
+                        node.NameInConfig = xn.Attributes["nameInConfig"].Value;
                     }
                 }
 
@@ -199,7 +199,7 @@ namespace SolmeRo.Config
                                 {
                                     if (node.Name.Equals(itemName))
                                     {
-                                        valList.Add(node.InnerText.Clone().ToString());
+                                        valList.Add(node.InnerText);
                                     }
                                 }
                             }
@@ -208,7 +208,7 @@ namespace SolmeRo.Config
                             {
                                 if (xn.ChildNodes[0].Name.Equals(itemName))
                                 {
-                                    valList.Add(xn.InnerText.Clone().ToString());
+                                    valList.Add(xn.InnerText);
                                 }
                             }
                         }
@@ -408,7 +408,7 @@ namespace SolmeRo.Config
 
                 if (xn == null)
                 {
-                    String tmpNode = node.Clone().ToString();
+                    String tmpNode = node;
                     String tmpNodeStr = null;
                     String nodeName = null;
                     XmlNode createNode = null;
@@ -657,16 +657,16 @@ namespace SolmeRo.Config
                             switch (chdNode.Name)
                             {
                                 case "ID":
-                                    node.Id = chdNode.InnerText.Clone().ToString();
+                                    node.Id = chdNode.InnerText;
                                     break;
                                 case "Type":
-                                    node.Type = chdNode.InnerText.Clone().ToString();
+                                    node.Type = chdNode.InnerText;
                                     break;
                                 case "Value":
-                                    node.Value = chdNode.InnerText.Clone().ToString();
+                                    node.Value = chdNode.InnerText;
                                     break;
                                 case "Title":
-                                    node.Title = chdNode.InnerText.Clone().ToString();
+                                    node.Title = chdNode.InnerText;
                                     break;
                                 default:
                                     break;

@@ -209,7 +209,7 @@ namespace SolmeRo.DssKey
                     string sip = sipVals.FirstOrDefault(q => q.Value == funKey.Sip).Key.ToString();
                     // Example: Value "1001", Sip "SIP1", Subtype "BLF/BXFER" gives "1001@1/bb".
                     // strNone drops the "/" part.
-                    if (!funKey.Subtype.Trim().ToString().Equals(Lang.GetDynamicString("strNone")))
+                    if (!funKey.Subtype.Trim().Equals(Lang.GetDynamicString("strNone")))
                     {
                         string subType = funKey.SubtypeCode != null && subtypeVals[funKey.SubtypeCode] == funKey.Subtype
                             ? funKey.SubtypeCode : subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key.ToString();
@@ -234,7 +234,7 @@ namespace SolmeRo.DssKey
                 case 3:
                     // strNone maps back to "". Text that matches nothing gives a null key, so the
                     // value is null rather than empty.
-                    data = subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key; ;
+                    data = subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key;
                     break;
                 default:
                     break;

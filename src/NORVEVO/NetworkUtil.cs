@@ -182,7 +182,7 @@ namespace SolmeRo.NORVEVO
             mutex.WaitOne();
             Dictionary<string, string> tNetInfo = GetNetInfo();
             if (tNetInfo != null)
-                ip = tNetInfo["ip"].Clone().ToString();
+                ip = tNetInfo["ip"];
             mutex.ReleaseMutex();
             return ip;
         }
@@ -197,9 +197,9 @@ namespace SolmeRo.NORVEVO
             mutex.WaitOne();
             Dictionary<string, string> tNetInfo = GetNetInfo();
             if (tNetInfo != null)
-                mask = tNetInfo["mask"].Clone().ToString();
+                mask = tNetInfo["mask"];
             mutex.ReleaseMutex();
-            return mask; ;
+            return mask;
         }
 
         /// <summary>
