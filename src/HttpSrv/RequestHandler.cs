@@ -40,17 +40,17 @@ namespace SolmeRo.HttpSrv
 
 		public void DoGet(HttpServerContext context)
 		{
-			string URL = context.Request.Url.OriginalString.ToString();
+			string url = context.Request.Url.OriginalString;
 
-			if (URL.IndexOf(HTTP) == 0)
+			if (url.IndexOf(HTTP) == 0)
 			{
-				URL = URL.Substring(HTTP.Length);
+				url = url.Substring(HTTP.Length);
 			}
-			int pos = URL.IndexOf("/");
+			int pos = url.IndexOf("/");
 			if (pos < 0)
 				return;
 
-			string fileName = URL.Substring(pos + 1);
+			string fileName = url.Substring(pos + 1);
 			
 				WriteFileBlock(context.Response, fileName);
 			
@@ -85,13 +85,13 @@ namespace SolmeRo.HttpSrv
 			using (FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
 				Int64 blockSize = 512 * 1024;
-                Int64 remainML = fileStream.Length;
+                Int64 remaining = fileStream.Length;
                 byte[] buffer = new byte[blockSize];
                 
 				response.ContentType = "application/x-compress";
 				response.AddHeader("Content-Disposition", "attachement;filename=" + name);
 
-				while (remainML > 0)
+				while (remaining > 0)
 				{
                     HttpSrvCtrl.GetInstance().Processing = true;                    
 					try
@@ -99,11 +99,11 @@ namespace SolmeRo.HttpSrv
                         int readlen = fileStream.Read(buffer, 0, Convert.ToInt32(blockSize));
 						response.OutputStream.Write(buffer, 0, readlen);
 						response.OutputStream.Flush();
-                        remainML -= readlen;
+                        remaining -= readlen;
 					}
 					catch
 					{
-						remainML = -1;
+						remaining = -1;
 					}
 				}
 			}

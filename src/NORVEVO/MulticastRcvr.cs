@@ -44,7 +44,7 @@ namespace SolmeRo.NORVEVO
         /// Raised on the processing thread, not the UI thread. WPF handlers must marshal to the
         /// dispatcher.
         /// </summary>
-        public event EventHandler<MulticastRecvdEventArgs> MulticaseReceived;
+        public event EventHandler<MulticastRecvdEventArgs> MulticastReceived;
 
 
         /// <summary>
@@ -103,12 +103,12 @@ namespace SolmeRo.NORVEVO
             qPackets = null;
         }
 
-        internal void OnMulitcaseReceived(MulticastRecvdEventArgs e)
+        internal void OnMulticastReceived(MulticastRecvdEventArgs e)
         {
             // With no subscribers, the parsed request is simply dropped.
-            if (MulticaseReceived != null)
+            if (MulticastReceived != null)
             {
-                MulticaseReceived(this, e);
+                MulticastReceived(this, e);
             }
         }
 
@@ -136,7 +136,7 @@ namespace SolmeRo.NORVEVO
             IPAddress multicastIp = IPAddress.Parse(MULTICAST_IP);
             // Receive overwrites this with the sender's address, which becomes the packet's
             // RemoteEndPoint.
-            IPEndPoint localEP = new IPEndPoint(multicastIp, PORT);
+            IPEndPoint remoteEP = new IPEndPoint(multicastIp, PORT);
             udpClient.JoinMulticastGroup(multicastIp);
 
 
@@ -150,18 +150,18 @@ namespace SolmeRo.NORVEVO
                 {
                     // Blocks until a datagram arrives, then returns an array sized to that
                     // datagram.
-                    bytes = udpClient.Receive(ref localEP);
+                    bytes = udpClient.Receive(ref remoteEP);
                     int length = bytes.Length;
-                    byte[] bytes2 = new byte[length];
+                    byte[] copy = new byte[length];
 
                     /// <summary>
                     /// 拷贝读到的字节
                     /// </summary>
-                    Array.Copy(bytes, bytes2, length);
+                    Array.Copy(bytes, copy, length);
 
                     lock (qPackets)
                     {
-                        qPackets.Enqueue(new MulticastUdpPacket(localEP, bytes2)) ;
+                        qPackets.Enqueue(new MulticastUdpPacket(remoteEP, copy)) ;
                     }
                 }
 
@@ -207,7 +207,7 @@ namespace SolmeRo.NORVEVO
                             // 无法解析的数据包直接丢弃
                             continue;
                         }
-                        this.OnMulitcaseReceived(new MulticastRecvdEventArgs(packet.RemoteEndPoint, request));
+                        this.OnMulticastReceived(new MulticastRecvdEventArgs(packet.RemoteEndPoint, request));
                     }
                 }
             }

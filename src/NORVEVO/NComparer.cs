@@ -18,9 +18,7 @@ namespace SolmeRo.NORVEVO
             {
                 throw new ArgumentException(NULL_PARAMS);
             }
-            // Created only to get the type, so INotify needs a parameterless constructor.
-            INotify nx = new INotify();
-            if (!x.GetType().Equals(nx.GetType()) || !y.GetType().Equals(nx.GetType()))
+            if (!x.GetType().Equals(typeof(INotify)) || !y.GetType().Equals(typeof(INotify)))
             {
                 throw new ArgumentException(DIFF_TYPE);
             }

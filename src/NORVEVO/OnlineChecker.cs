@@ -83,7 +83,7 @@ namespace SolmeRo.NORVEVO
 
             if (devs != null)
             {
-                ICollection<Device> removeDevs = new List<Device>();
+                ICollection<Device> updateDevs = new List<Device>();
                 foreach (Device dev in devs)
                 {
                     dev.ChkTimes = dev.ChkTimes + 1;
@@ -102,11 +102,11 @@ namespace SolmeRo.NORVEVO
                     // Only devices with a count below 719 are passed to UpdateDevices.
                     if (dev.ChkTimes < 719)
                     {
-                        removeDevs.Add(dev);
+                        updateDevs.Add(dev);
                     }
                 }
-                devHandler.UpdateDevices(removeDevs);
-                removeDevs.Clear();
+                devHandler.UpdateDevices(updateDevs);
+                updateDevs.Clear();
             }
         }
 

@@ -76,7 +76,7 @@ namespace SolmeRo.NORVEVO
 
 		private void SaveDev(Device device)
 		{
-			bool be_processed = false;
+			bool processed = false;
 			// The stack and the multicast receiver call this at once; one refreshes the list
 			// only while no other walks it.
 			lock (updateLock)
@@ -91,36 +91,34 @@ namespace SolmeRo.NORVEVO
 
 				if (existDevs != null)
 				{
-					foreach (Device item in existDevs)
+					foreach (Device d in existDevs)
 					{
-						Device d = (Device)item;
 						if (d.Mac == device.Mac)
 						{
 							if (DeviceUtils.DeviceChange(d, device))
 							{
 								updateDevs.Add(d);
 							}
-							be_processed = true;
+							processed = true;
 							break;
 						}
 					}
 				}
 			}
 
-			if (!be_processed)
+			if (!processed)
 			{
 				lock (newLock)
 				{
-					foreach (Device item in newDevs)
+					foreach (Device d in newDevs)
 					{
-						Device d = (Device)item;
 						if (d.Mac == device.Mac)
 						{
-							be_processed = true;
+							processed = true;
 							break;
 						}
 					}
-					if (!be_processed)
+					if (!processed)
 						newDevs.Add(device);
 				}
 			}
@@ -159,12 +157,12 @@ namespace SolmeRo.NORVEVO
 
 		private Device Req2Dev(string request)
 		{
-			string[] NetField = request.Split(';');
-			string[] KeyArray = new string[] { "host", "mac", "model", "rip", "rport", "version", "vendor", "displayname", "number", "hotel", "floor", "room", "srv1reg", "srv2reg","id" };
-			Dictionary<string, string> Field = new Dictionary<string, string>();
-			foreach (string kv in NetField)
+			string[] netFields = request.Split(';');
+			string[] keys = new string[] { "host", "mac", "model", "rip", "rport", "version", "vendor", "displayname", "number", "hotel", "floor", "room", "srv1reg", "srv2reg","id" };
+			Dictionary<string, string> fields = new Dictionary<string, string>();
+			foreach (string kv in netFields)
 			{
-				foreach (String key in KeyArray)
+				foreach (String key in keys)
 				{
 					if (kv.ToLower().IndexOf(key) != 0)
 					{
@@ -178,7 +176,7 @@ namespace SolmeRo.NORVEVO
 					{
 						string value = kv.Substring(key.Length + 1);
 						value = value.Replace('\"', ' ').Trim();
-						Field.Add(key, value);
+						fields.Add(key, value);
 					}
 					catch
 					{
@@ -187,36 +185,36 @@ namespace SolmeRo.NORVEVO
 			}
 
 			Device device = new Device();
-			if (Field.ContainsKey("host"))
-				device.Ip = Field["host"];
-			if (Field.ContainsKey("mac"))
-				device.Mac = Field["mac"];
-			if (Field.ContainsKey("model"))
-				device.Model = Field["model"];
-			if (Field.ContainsKey("rip"))
-				device.RouteIp = Field["rip"];
-			if (Field.ContainsKey("rport"))
-				device.RoutePort = Int32.Parse(Field["rport"]);
-			if (Field.ContainsKey("version"))
-				device.Version = Field["version"];
-			if (Field.ContainsKey("vendor"))
-				device.Vendor = Field["vendor"];
-			if (Field.ContainsKey("displayname"))
-				device.Name = device.Alias = Field["displayname"];
-			if (Field.ContainsKey("number"))
-				device.Sip = Field["number"];
-			if (Field.ContainsKey("hotel"))
-				device.Hotel = Field["hotel"];
-			if (Field.ContainsKey("floor"))
-				device.Floor = Field["floor"];
-			if (Field.ContainsKey("room"))
-				device.Room = Field["room"];
-			if (Field.ContainsKey("srv1reg"))
-				device.RegStateSrv1 = Field["srv1reg"];
-			if (Field.ContainsKey("srv2reg"))
-				device.RegStateSrv2 = Field["srv2reg"];
-			if (Field.ContainsKey("id"))
-				device.Id = Int32.Parse(Field["id"]);
+			if (fields.ContainsKey("host"))
+				device.Ip = fields["host"];
+			if (fields.ContainsKey("mac"))
+				device.Mac = fields["mac"];
+			if (fields.ContainsKey("model"))
+				device.Model = fields["model"];
+			if (fields.ContainsKey("rip"))
+				device.RouteIp = fields["rip"];
+			if (fields.ContainsKey("rport"))
+				device.RoutePort = Int32.Parse(fields["rport"]);
+			if (fields.ContainsKey("version"))
+				device.Version = fields["version"];
+			if (fields.ContainsKey("vendor"))
+				device.Vendor = fields["vendor"];
+			if (fields.ContainsKey("displayname"))
+				device.Name = device.Alias = fields["displayname"];
+			if (fields.ContainsKey("number"))
+				device.Sip = fields["number"];
+			if (fields.ContainsKey("hotel"))
+				device.Hotel = fields["hotel"];
+			if (fields.ContainsKey("floor"))
+				device.Floor = fields["floor"];
+			if (fields.ContainsKey("room"))
+				device.Room = fields["room"];
+			if (fields.ContainsKey("srv1reg"))
+				device.RegStateSrv1 = fields["srv1reg"];
+			if (fields.ContainsKey("srv2reg"))
+				device.RegStateSrv2 = fields["srv2reg"];
+			if (fields.ContainsKey("id"))
+				device.Id = Int32.Parse(fields["id"]);
 
 			if (device.Ip.Equals("0.0.0.0"))
 				device.Ip = device.RouteIp;

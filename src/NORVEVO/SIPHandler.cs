@@ -31,8 +31,6 @@ namespace SolmeRo.NORVEVO
 
         private object queueLock = null;
 
-        private static EventHandler ed;
-
         private SIPHandler()
         {
             notifyProcess = new Thread(SendNotify);
@@ -46,7 +44,7 @@ namespace SolmeRo.NORVEVO
             reqHandler = new RequestHandler();
             checker = new OnlineChecker();
             multicastRcvr = new MulticastRcvr();
-            multicastRcvr.MulticaseReceived += RecvMulticastMsg;
+            multicastRcvr.MulticastReceived += RecvMulticastMsg;
         }
 
         /// <summary>
@@ -97,8 +95,7 @@ namespace SolmeRo.NORVEVO
             // shown to the user by the caller.
             if (NetworkUtil.PortInUse(SIP_PORT))
             {
-                Exception e = new Exception(SIP_PORT + " " + Lang.GetDynamicString("strPortInUse"));
-                throw e;
+                throw new Exception(SIP_PORT + " " + Lang.GetDynamicString("strPortInUse"));
             }
 
             SetupSipStack();
@@ -176,10 +173,7 @@ namespace SolmeRo.NORVEVO
                 + ";mac:" + mac.Substring(0, mac.IndexOf("@"))
                 + ";host:" + (from.Substring(i >= 0 ? i + 1 : 0)).Split(':')[0] + ";event:" + request.Event.ToStringValue();
 
-                new ThreadStart(() =>
-                {
-                    reqHandler.HdlReq(reqValue);
-                })();
+                reqHandler.HdlReq(reqValue);
             }
             catch { }
         }
@@ -297,7 +291,6 @@ namespace SolmeRo.NORVEVO
                     continue;
                 }
 
-                ThreadStart s = null;
                 INotify iNotify = null;
                 lock (queueLock)
                 {
@@ -306,12 +299,7 @@ namespace SolmeRo.NORVEVO
 
                 if (iNotify != null)
                 {
-                    // The ThreadStart is invoked directly, so Send runs on this loop's thread and
-                    // not on a new one.
-                    if (s == null) s = new ThreadStart(() => {
-                        Send(iNotify);
-                    });
-                    s();
+                    Send(iNotify);
                 }
             }
         }
