@@ -49,9 +49,9 @@ namespace SolmeRo.DssKey
         {
             typeVals = new Dictionary<int, string>();
             typeVals.Add(0, Lang.GetDynamicString("strNone"));
-            typeVals.Add(1, Lang.GetDynamicString("strMemoryKey"));
-            typeVals.Add(2, Lang.GetDynamicString("strLine"));
-            typeVals.Add(3, Lang.GetDynamicString("strKeyEvent"));
+            typeVals.Add((int)FunKeyType.MemoryKey, Lang.GetDynamicString("strMemoryKey"));
+            typeVals.Add((int)FunKeyType.Line, Lang.GetDynamicString("strLine"));
+            typeVals.Add((int)FunKeyType.KeyEvent, Lang.GetDynamicString("strKeyEvent"));
 
             // Config subtype code to display text. Both "f" and "fb" show as strSpeedDial, so
             // getValueByKey keeps the code a key was loaded with while its text is unchanged.
@@ -133,7 +133,7 @@ namespace SolmeRo.DssKey
             
             switch (int.Parse(funKey.Type))
             {
-                case 1:
+                case (int)FunKeyType.MemoryKey:
                     // Example: "1001@1/bc" gives Value "1001", Sip "SIP1" and Subtype "BLF/NEW
                     // CALL". Without "@", Value stays empty and Sip is not changed.
                     int at = data.IndexOf("@");
@@ -157,11 +157,11 @@ namespace SolmeRo.DssKey
                     }
                 
                     break;
-                case 2:
+                case (int)FunKeyType.Line:
                     // For line keys, the config value is the account name itself, e.g. "SIP2".
                     funKey.Sip = data;
                     break;
-                case 3:
+                case (int)FunKeyType.KeyEvent:
                     if (subtypeVals.ContainsKey(data))
                     {
                         funKey.Subtype = subtypeVals[data];
@@ -201,10 +201,10 @@ namespace SolmeRo.DssKey
         public string getValueByKey(FunctionKey funKey)
         {
             string data = "";
-            string Type = getType(funKey.Type);
-            switch (int.Parse(Type))
+            string type = getType(funKey.Type);
+            switch (int.Parse(type))
             {
-                case 1:
+                case (int)FunKeyType.MemoryKey:
                     // An unknown Sip also gives key 0, which is written as "@0".
                     string sip = sipVals.FirstOrDefault(q => q.Value == funKey.Sip).Key.ToString();
                     // Example: Value "1001", Sip "SIP1", Subtype "BLF/BXFER" gives "1001@1/bb".
@@ -220,7 +220,7 @@ namespace SolmeRo.DssKey
                         data = funKey.Value + "@" + sip;
                     } 
                     break;
-                case 2:
+                case (int)FunKeyType.Line:
                     // A line key with no account chosen is saved as SIP0.
                     if (funKey.Sip == null)
                     {
@@ -231,7 +231,7 @@ namespace SolmeRo.DssKey
                         data = funKey.Sip;
                     }
                     break;
-                case 3:
+                case (int)FunKeyType.KeyEvent:
                     // strNone maps back to "". Text that matches nothing gives a null key, so the
                     // value is null rather than empty.
                     data = subtypeVals.FirstOrDefault(q => q.Value == funKey.Subtype).Key;
@@ -271,7 +271,7 @@ namespace SolmeRo.DssKey
             List<string> rtnLines = new List<string>();
             // Each entry with id "Fkey12" appends the next marker, from "--Dsskey Config2--:" up
             // to Config5. Any later Fkey12 entries get no marker.
-            int dsskeyLable = 2;
+            int dsskeyLabel = 2;
             foreach (FunctionKey funKey in funKeyList)
             {
 
@@ -301,10 +301,10 @@ namespace SolmeRo.DssKey
                 /// </summary>
                 if (funKey.Id == "Fkey12" && IsNewPlatform)
                 {
-                    if (dsskeyLable <= 5)
+                    if (dsskeyLabel <= 5)
                     {
-                        val = "--" + "Dsskey Config" + dsskeyLable + "--:";
-                        dsskeyLable++;
+                        val = "--" + "Dsskey Config" + dsskeyLabel + "--:";
+                        dsskeyLabel++;
 
                         rtnLines.Add(val);
                     }

@@ -92,7 +92,7 @@ namespace SolmeRo.tools
             this.ValueTBox.Background = Brushes.Gainsboro;
             this.SubtypeCBox.Background = Brushes.Gainsboro;
 
-            if (TypeCBox.SelectedIndex.Equals(1))
+            if (TypeCBox.SelectedIndex.Equals((int)FunKeyType.MemoryKey))
             {
                 this.NameTBox.IsEnabled = true;
                 this.ValueTBox.IsEnabled = true;
@@ -102,12 +102,12 @@ namespace SolmeRo.tools
                 this.ValueTBox.Background = Brushes.White;
                 this.SubtypeCBox.Background = Brushes.White;
             }
-            else if (TypeCBox.SelectedIndex.Equals(3))
+            else if (TypeCBox.SelectedIndex.Equals((int)FunKeyType.KeyEvent))
             {
                 this.SubtypeCBox.IsEnabled = true;
                 this.SubtypeCBox.Background = Brushes.White;
             }
-            else if (TypeCBox.SelectedIndex.Equals(2))
+            else if (TypeCBox.SelectedIndex.Equals((int)FunKeyType.Line))
             {
                 this.NameTBox.IsEnabled = true;
                 this.NameTBox.Background = Brushes.White;
