@@ -117,44 +117,44 @@ namespace SolmeRo.Config
                         // nodes also count, since ChildNodes is not filtered by type.
                         node.ItemList = new List<ConfigItem>();
 
-                        foreach (XmlNode node0 in xn.ChildNodes)
+                        foreach (XmlNode childNode in xn.ChildNodes)
                         {
                             ConfigItem item = new ConfigItem();
 
-                            if (node0.Attributes != null)
+                            if (childNode.Attributes != null)
                             {
-                                if (node0.Attributes["idInPhone"] != null)
+                                if (childNode.Attributes["idInPhone"] != null)
                                 {
-                                    item.IdInPhone = int.Parse(node0.Attributes["idInPhone"].Value);
+                                    item.IdInPhone = int.Parse(childNode.Attributes["idInPhone"].Value);
                                 }
                             }
 
-                            if (node0.Attributes != null)
+                            if (childNode.Attributes != null)
                             {
-                                if (node0.Attributes["nameInConfig"] != null)
+                                if (childNode.Attributes["nameInConfig"] != null)
                                 {
-                                    item.NameInConfig = node0.Attributes["nameInConfig"].Value;
+                                    item.NameInConfig = childNode.Attributes["nameInConfig"].Value;
                                 }
                             }
 
-                            if (node0.Attributes != null)
+                            if (childNode.Attributes != null)
                             {
-                                if (node0.Attributes["stringInPhone"] != null)
+                                if (childNode.Attributes["stringInPhone"] != null)
                                 {
-                                    item.StringInPhone = node0.Attributes["stringInPhone"].Value;
+                                    item.StringInPhone = childNode.Attributes["stringInPhone"].Value;
                                 }
                             }
 
-                            if (node0.Attributes != null)
+                            if (childNode.Attributes != null)
                             {
-                                if (node0.Attributes["version"] != null)
+                                if (childNode.Attributes["version"] != null)
                                 {
-                                    item.ModelVersion = node0.Attributes["version"].Value;
+                                    item.ModelVersion = childNode.Attributes["version"].Value;
                                 }
                             }
 
-                            item.Name = node0.Name;
-                            item.Description = node0.InnerText;
+                            item.Name = childNode.Name;
+                            item.Description = childNode.InnerText;
 
                             node.ItemList.Add(item);
                         }
@@ -533,34 +533,34 @@ namespace SolmeRo.Config
 
             FormatAndSave();
         }
-        public void AddDialPlanChildNode(DialPlanCfgItem cftItem)
+        public void AddDialPlanChildNode(DialPlanCfgItem cfgItem)
         {
             try
             {
-                // If the list element is missing it is created under cftItem.Parent. When Parent
+                // If the list element is missing it is created under cfgItem.Parent. When Parent
                 // is also missing, nothing is added.
-                XmlNode xn = rootNode.SelectSingleNode(cftItem.ListPath);
+                XmlNode xn = rootNode.SelectSingleNode(cfgItem.ListPath);
 
                 if (xn == null)
                 {
-                    XmlNode createNode = xmlDoc.CreateNode(XmlNodeType.Element, cftItem.ListName, null);
-                    XmlNode lastNode = rootNode.SelectSingleNode(cftItem.Parent);
+                    XmlNode createNode = xmlDoc.CreateNode(XmlNodeType.Element, cfgItem.ListName, null);
+                    XmlNode lastNode = rootNode.SelectSingleNode(cfgItem.Parent);
                     if (lastNode == null)
                         return;
                     lastNode.AppendChild(createNode);
                 }
 
                 // Each entry holds the id element first and the rule element second.
-                XmlNode addNode = xmlDoc.CreateNode(XmlNodeType.Element, cftItem.ListEntryName, null);
-                XmlNode node1 = xmlDoc.CreateNode(XmlNodeType.Element, cftItem.IdName, null);
-                XmlNode node2 = xmlDoc.CreateNode(XmlNodeType.Element, cftItem.RuleName, null);
-                node1.InnerText = cftItem.IdVal;
-                node2.InnerText = cftItem.mRuleVal;
-                addNode.AppendChild(node1);
-                addNode.AppendChild(node2);
+                XmlNode addNode = xmlDoc.CreateNode(XmlNodeType.Element, cfgItem.ListEntryName, null);
+                XmlNode idNode = xmlDoc.CreateNode(XmlNodeType.Element, cfgItem.IdName, null);
+                XmlNode ruleNode = xmlDoc.CreateNode(XmlNodeType.Element, cfgItem.RuleName, null);
+                idNode.InnerText = cfgItem.IdVal;
+                ruleNode.InnerText = cfgItem.mRuleVal;
+                addNode.AppendChild(idNode);
+                addNode.AppendChild(ruleNode);
 
                 /* add into xmlfile */
-                XmlNode node = rootNode.SelectSingleNode(cftItem.ListPath);
+                XmlNode node = rootNode.SelectSingleNode(cfgItem.ListPath);
                 if (node != null)
                 {
                     node.AppendChild(addNode);

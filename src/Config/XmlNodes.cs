@@ -107,10 +107,6 @@ namespace SolmeRo.Config
         public const string StrSelectTone = "Select_Your_Tone";
 
         /// <summary>
-        /// Same value as StrEnableDHCP; either constant can be used for the same node.
-        /// </summary>
-        public const string strEnableDHCP = "Enable_DHCP";
-        /// <summary>
         /// Includes a trailing space, so a comparison only matches a name that ends with that space
         /// too.
         /// </summary>
