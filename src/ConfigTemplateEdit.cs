@@ -472,7 +472,7 @@ namespace SolmeRo
         {
             NextBtn.IsEnabled = enable;
             AdvanceBtn.IsEnabled = enable;
-            AppyBtn.IsEnabled = enable;
+            ApplyBtn.IsEnabled = enable;
             FinishBtn.IsEnabled = enable;
         }
 
@@ -567,17 +567,17 @@ namespace SolmeRo
         private void Finish(Object sender, RoutedEventArgs e)
         {
             //create a background worker
-            System.ComponentModel.BackgroundWorker BgWoker = new BackgroundWorker();
-            BgWoker.DoWork += new DoWorkEventHandler(BgWokerDoWork);
-            if (!BGWorker.show(Lang.GetDynamicString("strProcessing"), string.Empty, BgWoker))
+            System.ComponentModel.BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += new DoWorkEventHandler(WorkerDoWork);
+            if (!BGWorker.show(Lang.GetDynamicString("strProcessing"), string.Empty, worker))
             {
-                BgWoker.Dispose();
+                worker.Dispose();
                 UMessageBox.show(Lang.GetDynamicString("strTips"),
                     Lang.GetDynamicString("strMsgError"), Lang.GetDynamicString("strOk"));
             }
             else
             {
-                BgWoker.Dispose();
+                worker.Dispose();
                 UMessageBox.show(Lang.GetDynamicString("strComplete") + "!");
             } 
         }
@@ -618,9 +618,9 @@ namespace SolmeRo
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void BgWokerDoWork(object sender, DoWorkEventArgs e)
+        private void WorkerDoWork(object sender, DoWorkEventArgs e)
         {
-            BackgroundWorker BgWoker = sender as BackgroundWorker;
+            BackgroundWorker worker = sender as BackgroundWorker;
 
             double count = 0.0;
 
@@ -629,20 +629,18 @@ namespace SolmeRo
 
             foreach (String file in files)
             {
-                Action doApplyAction = null;
-
-                if (BgWoker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     break;
                 }
 
                 //Report the progress
-                BgWoker.ReportProgress((int)(count / files.Length * 100),
+                worker.ReportProgress((int)(count / files.Length * 100),
                                         file); //report the file path as a message
 
                 //dispatcher 
-                this.Dispatcher.BeginInvoke(doApplyAction = () =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     //Apply Basic Paramters
                     ApplyConfig2File(file);
@@ -667,13 +665,13 @@ namespace SolmeRo
                         ConfigNode node = mLocalCfg.GetXmlNode("Common/DialPlan/DialPlanListEntry");
                         if (node != null)
                         {
-                            String configNameInfile = node.NameInConfig;
+                            String entryPath = node.NameInConfig;
                             mAdvanceCfg.ApplyDialPlanCfg2File(mAdvanceCfg.DialPlanModify,
-                                mAdvanceCfg.DialPlanCfgItemList, configNameInfile, cfgUtils);
+                                mAdvanceCfg.DialPlanCfgItemList, entryPath, cfgUtils);
                         }
                     }
 
-                });
+                }));
 
                 count++;
 

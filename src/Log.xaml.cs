@@ -20,7 +20,7 @@ namespace SolmeRo
         /// <summary>
         /// Counter for refresh cycles; UpdateView checks it for 6 but nothing shown increments it.
         /// </summary>
-        private int cm;
+        private int updateTimes;
         private MainWindow mWind;
         private LogInfo mLogItem = null;
         private LogHandler mLogHdler = null;
@@ -38,11 +38,11 @@ namespace SolmeRo
         {
             get
             {
-                return cm;
+                return updateTimes;
             }
             set
             {
-                cm = value;
+                updateTimes = value;
             }
         }
 

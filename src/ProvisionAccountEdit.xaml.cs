@@ -76,19 +76,19 @@ namespace SolmeRo
             catch (InvalidOperationException)
             {
                 //create a background worker
-                System.ComponentModel.BackgroundWorker BgWoker = new System.ComponentModel.BackgroundWorker();
+                System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
 
-                BgWoker.DoWork += new DoWorkEventHandler(BgWoker_DoWork);
+                worker.DoWork += new DoWorkEventHandler(Worker_DoWork);
                 // BGWorker.show returning false covers both a cancelled and a failed run; no
                 // summary of partly written files is shown.
-                if (!BGWorker.show(Lang.GetDynamicString("strProcessing"), string.Empty, BgWoker))
+                if (!BGWorker.show(Lang.GetDynamicString("strProcessing"), string.Empty, worker))
                 {
-                    BgWoker.Dispose();
+                    worker.Dispose();
                     UMessageBox.show(Lang.GetDynamicString("strTips"),
                         Lang.GetDynamicString("strMsgError"), Lang.GetDynamicString("strOk"));
                     return;
                 }
-                BgWoker.Dispose();
+                worker.Dispose();
                 // Result is set and the window closed only when the user answers yes; on no, the
                 // page stays open with the files already written.
                 if (UMessageBox.show(Lang.GetDynamicString("strComplete"),
@@ -108,9 +108,9 @@ namespace SolmeRo
         /// fields, then the IP. It stops at the first copy or account failure and sets Cancel, so
         /// later accounts get no file.
         /// </summary>
-        private void BgWoker_DoWork(object sender, DoWorkEventArgs e)
+        private void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            BackgroundWorker BgWoker = sender as BackgroundWorker;
+            BackgroundWorker worker = sender as BackgroundWorker;
 
             double count = 0.0;
             string subPath = null;
@@ -120,7 +120,7 @@ namespace SolmeRo
             foreach (Account item in mAccountList)
             {
                 //Check the background task if has been canceled
-                if (BgWoker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     break;
@@ -154,7 +154,7 @@ namespace SolmeRo
                     break;
                 }
                 //Report the progress
-                BgWoker.ReportProgress((int)(count / mAccountList.Count * 100),
+                worker.ReportProgress((int)(count / mAccountList.Count * 100),
                                         item.Dev.Mac); //report the MAC address as a message
 
                 // Apply account info to cfg file
@@ -187,14 +187,14 @@ namespace SolmeRo
             if (mIsXml)
             {
                 CfgXmlUtils cfgUtils = new CfgXmlUtils(configFilePath);
-                ret = cfgUtils.ModifyAccountNodeValue(mCfgItems, item as Account, 0);
+                ret = cfgUtils.ModifyAccountNodeValue(mCfgItems, item, 0);
                 cfgUtils.FormatAndSave();
             }
             else
             {
                 CfgTxtUtils cfgUtils = new CfgTxtUtils(configFilePath);
                 AdvanceCfg adCfg = new AdvanceCfg();
-                adCfg.modifyAccountValue(cfgUtils, mCfgItems, item as Account, "SIP1");
+                adCfg.modifyAccountValue(cfgUtils, mCfgItems, item, "SIP1");
                 cfgUtils.save(configFilePath);
             }
 
@@ -270,48 +270,48 @@ namespace SolmeRo
                 Account item = cell.Row.DataItem as Account;
                 // Columns are matched by their localized header text, so headers must use these
                 // same resource strings. A column that matches none is left unchanged.
-                String colomn = cell.Column.GetColumnText();
-                if (colomn.Equals(Lang.GetDynamicString("strDisplayName")))
+                String column = cell.Column.GetColumnText();
+                if (column.Equals(Lang.GetDynamicString("strDisplayName")))
                 {
                     item.DisplayName = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strSipAccount")))
+                else if (column.Equals(Lang.GetDynamicString("strSipAccount")))
                 {
                     item.SipAccount = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strSipPwd")))
+                else if (column.Equals(Lang.GetDynamicString("strSipPwd")))
                 {
                     item.SipPasswd = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strSipSrv")))
+                else if (column.Equals(Lang.GetDynamicString("strSipSrv")))
                 {
                     item.SipServer = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strSipPort")))
+                else if (column.Equals(Lang.GetDynamicString("strSipPort")))
                 {
                     item.SipPort = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strBackUpSipSrv")))
+                else if (column.Equals(Lang.GetDynamicString("strBackUpSipSrv")))
                 {
                     item.BackUpSipServer = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strBackUpSrvPort")))
+                else if (column.Equals(Lang.GetDynamicString("strBackUpSrvPort")))
                 {
                     item.BackUpSipSrvPort = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strLocalDomain")))
+                else if (column.Equals(Lang.GetDynamicString("strLocalDomain")))
                 {
                     item.LocalDomain = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strIpAddr")))
+                else if (column.Equals(Lang.GetDynamicString("strIpAddr")))
                 {
                     item.Ip = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strHotLine")))
+                else if (column.Equals(Lang.GetDynamicString("strHotLine")))
                 {
                     item.HotLineNum = string.Empty;
                 }
-                else if (colomn.Equals(Lang.GetDynamicString("strMwi")))
+                else if (column.Equals(Lang.GetDynamicString("strMwi")))
                 {
                     item.MwiNum = string.Empty;
                 }

@@ -23,7 +23,7 @@ namespace SolmeRo
     {
         private CfgXmlUtils mSysXml = null;
         private CfgXmlUtils cfgXmlUtils = null;
-        private CfgTxtUtils cfgTxtutils = null;
+        private CfgTxtUtils cfgTxtUtils = null;
         private String mPathNetMode = null;
         private String mPathSubMask = null;
         private String mPathDefGw = null;
@@ -86,10 +86,10 @@ namespace SolmeRo
                 // extension is read as XML.
                 if (System.IO.Path.GetExtension(mAdvanceCfg.TemplateFilePath).ToLower().Equals(".txt"))
                 {
-                    cfgTxtutils = new CfgTxtUtils(mAdvanceCfg.TemplateFilePath);
+                    cfgTxtUtils = new CfgTxtUtils(mAdvanceCfg.TemplateFilePath);
                     // New-platform text templates use 12 keys per page and a fixed page count, so
                     // the add and delete page buttons are hidden.
-                    mIsNewPlatform = cfgTxtutils.IsNewPlatform("NET_CONFIG_MODULE");
+                    mIsNewPlatform = cfgTxtUtils.IsNewPlatform("NET_CONFIG_MODULE");
                     if (mIsNewPlatform)
                     {
                         perPage = 12;
@@ -148,13 +148,13 @@ namespace SolmeRo
                     else
                     {
                         if (!mIsNewPlatform)
-                            setItemValue = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathNetMode));
+                            setItemValue = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathNetMode));
                         else
                         {
                             // The new platform has no network-mode key, so the mode is read from
                             // "Enable DHCP": "0" means STATIC and any other value means DHCP.
                             mPathNetMode = "Enable_DHCP".Replace("_", " ");
-                            setItemValue = cfgTxtutils.getValue(mPathNetMode) == "0" ? "STATIC" : "DHCP";
+                            setItemValue = cfgTxtUtils.getValue(mPathNetMode) == "0" ? "STATIC" : "DHCP";
                         }
                     }
 
@@ -194,7 +194,7 @@ namespace SolmeRo
                     if (mIsXml)
                         TBox_SubMask.Text = cfgXmlUtils.GetXmlNode(tConfigNodeSubMask.NameInConfig).Value.ToString();
                     else
-                        TBox_SubMask.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathSubMask));
+                        TBox_SubMask.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathSubMask));
                 }
             }
             catch
@@ -211,7 +211,7 @@ namespace SolmeRo
                     if (mIsXml)
                         TBox_DefaultGW.Text = cfgXmlUtils.GetXmlNode(tConfigNodeDefaultGW.NameInConfig).Value.ToString();
                     else
-                        TBox_DefaultGW.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathDefGw));
+                        TBox_DefaultGW.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathDefGw));
                 }
             }
             catch
@@ -228,7 +228,7 @@ namespace SolmeRo
                     if (mIsXml)
                         TBox_PrimaryDNS.Text = cfgXmlUtils.GetXmlNode(tConfigNodePriDNS.NameInConfig).Value.ToString();
                     else
-                        TBox_PrimaryDNS.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathPriDns));
+                        TBox_PrimaryDNS.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathPriDns));
                 }
             }
             catch
@@ -245,7 +245,7 @@ namespace SolmeRo
                     if (mIsXml)
                         TBox_SecondDNS.Text = cfgXmlUtils.GetXmlNode(tConfigNodeSecDNS.NameInConfig).Value.ToString();
                     else
-                        TBox_SecondDNS.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathSecDns));
+                        TBox_SecondDNS.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathSecDns));
                 }
             }
             catch
@@ -328,8 +328,8 @@ namespace SolmeRo
             }
             else
             {
-                mAdvanceCfg.ApplyAccountCfgFile(mAdvanceCfg.CommCfgItemList, cfgTxtutils);
-                mAdvanceCfg.ApplyDialPlanCfgFile(mAdvanceCfg.DialPlanCfgItemList, cfgTxtutils);
+                mAdvanceCfg.ApplyAccountCfgFile(mAdvanceCfg.CommCfgItemList, cfgTxtUtils);
+                mAdvanceCfg.ApplyDialPlanCfgFile(mAdvanceCfg.DialPlanCfgItemList, cfgTxtUtils);
             }
 
             BtnApply.IsEnabled = false;
@@ -344,8 +344,7 @@ namespace SolmeRo
         private void NetworkApply()
         {
             CommCfgItem commCfgItem;
-            bool? isChecked = CBox_NetworkModify.IsChecked;
-            if (isChecked.GetValueOrDefault() && isChecked.HasValue)
+            if (CBox_NetworkModify.IsChecked == true)
             {
                 commCfgItem = new CommCfgItem();
                 commCfgItem.XmlPath = mPathNetMode;
@@ -383,45 +382,40 @@ namespace SolmeRo
 
                 commCfgItem = new CommCfgItem();
                 commCfgItem.XmlPath = mPathLanBridge;
-                isChecked = CBox_EnLanMode.IsChecked;
                 // LAN bridge and NAT both take the same checkbox value, so they are always written
                 // as equal.
-                commCfgItem.Value = (isChecked.GetValueOrDefault() && isChecked.HasValue) ? "1" : "0";
+                commCfgItem.Value = CBox_EnLanMode.IsChecked == true ? "1" : "0";
                 mAdvanceCfg.CommCfgItemList.Add(commCfgItem);
 
                 commCfgItem = new CommCfgItem();
                 commCfgItem.XmlPath = mPathLanNAT;
-                isChecked = CBox_EnLanMode.IsChecked;
-                commCfgItem.Value = (isChecked.GetValueOrDefault() && isChecked.HasValue) ? "1" : "0";
+                commCfgItem.Value = CBox_EnLanMode.IsChecked == true ? "1" : "0";
                 mAdvanceCfg.CommCfgItemList.Add(commCfgItem);
             }
         }
 
         private void DialPlanApply()
         {
-            bool? isChecked = CBox_DialPlanModify.IsChecked;
-            if (isChecked.GetValueOrDefault() && isChecked.HasValue)
+            if (CBox_DialPlanModify.IsChecked == true)
             {
                 mAdvanceCfg.DialPlanModify = true;
                 List<DialPlanCfgItem> tempDialPlanList = new List<DialPlanCfgItem>();
                 int i = 1;
-                bool isDuplicatd = false;
+                bool isDuplicated = false;
                 // Duplicate rules are dropped, keeping the first occurrence; ids are renumbered
                 // without gaps, so rules A, B, A become Item1 = A and Item2 = B.
-                foreach (DialPlanCfgItem udpateItem in mAdvanceCfg.DialPlanCfgItemList)
+                foreach (DialPlanCfgItem addItem in mAdvanceCfg.DialPlanCfgItemList)
                 {
-                    DialPlanCfgItem addItem = (DialPlanCfgItem)udpateItem;
-
-                    isDuplicatd = false;
-                    foreach (DialPlanCfgItem removeDuplicateItem in tempDialPlanList)
+                    isDuplicated = false;
+                    foreach (DialPlanCfgItem keptItem in tempDialPlanList)
                     {
-                        if (addItem.mRuleVal.Equals(removeDuplicateItem.mRuleVal))
+                        if (addItem.mRuleVal.Equals(keptItem.mRuleVal))
                         {
-                            isDuplicatd = true;
+                            isDuplicated = true;
                             break;
                         }
                     }
-                    if (!isDuplicatd)
+                    if (!isDuplicated)
                     {
                         addItem.Parent = mPathDialPlanParent;
                         addItem.ListPath = mPathDialPlanList;
@@ -438,8 +432,7 @@ namespace SolmeRo
                 mAdvanceCfg.DialPlanCfgItemList.Clear();
                 foreach (DialPlanCfgItem tempItem in tempDialPlanList)
                 {
-                    DialPlanCfgItem tempff = (DialPlanCfgItem)tempItem;
-                    mAdvanceCfg.DialPlanCfgItemList.Add(tempff);
+                    mAdvanceCfg.DialPlanCfgItemList.Add(tempItem);
                 }
                 tempDialPlanList.Clear();
             }
@@ -449,8 +442,7 @@ namespace SolmeRo
         {
             CommCfgItem commCfgItem;
 
-            bool? isChecked = CBox_AccountModify.IsChecked;
-            if (isChecked.GetValueOrDefault() && isChecked.HasValue)
+            if (CBox_AccountModify.IsChecked == true)
             {
                 commCfgItem = new CommCfgItem();
                 commCfgItem.XmlPath = mPathMMIAccountID;
@@ -533,8 +525,8 @@ namespace SolmeRo
                 {
                     // In text templates every value of every "Item" module property counts as a
                     // rule.
-                    Dictionary<String, Dictionary<String, String>> PropertyList = cfgTxtutils.getModuleProperty("Item");
-                    foreach (KeyValuePair<String, Dictionary<String, String>> kvp in PropertyList)
+                    Dictionary<String, Dictionary<String, String>> propertyList = cfgTxtUtils.getModuleProperty("Item");
+                    foreach (KeyValuePair<String, Dictionary<String, String>> kvp in propertyList)
                     {
                         foreach (KeyValuePair<String, String> kpItem in kvp.Value)
                             tempRuleList.Add(kpItem.Value);
@@ -572,7 +564,7 @@ namespace SolmeRo
             if (mIsXml)
                 funKeyList = cfgXmlUtils.getFunctionKeyEntry("Function_Key_Entry");
             else
-                funKeyList = new FunctionKeyHelper().getFunKeyList(cfgTxtutils);
+                funKeyList = new FunctionKeyHelper().getFunKeyList(cfgTxtUtils);
 
             if (funKeyList.Count > 0)
             {
@@ -693,21 +685,20 @@ namespace SolmeRo
 
         private void deleteSelectedItems()
         {
-            C1DataGrid cds = dgDialPlan;
             // The edit in progress is cancelled, not committed, before the deletion, so a
             // half-typed rule is not kept.
-            cds.EndEdit(false);
-            cds.EndEditRow(true);
-            cds.EndNewRow(true);
+            dgDialPlan.EndEdit(false);
+            dgDialPlan.EndEditRow(true);
+            dgDialPlan.EndNewRow(true);
 
             // Selected items are copied first, because removing items from the source while
             // reading SelectedItems would change the selection during the loop.
             var listSelectedItems = new List<DialPlanCfgItem>();
-            if (cds.SelectedItems.Length > 0)
+            if (dgDialPlan.SelectedItems.Length > 0)
             {
-                for (int i = 0; i < cds.SelectedItems.Length; i++)
+                for (int i = 0; i < dgDialPlan.SelectedItems.Length; i++)
                 {
-                    listSelectedItems.Add((DialPlanCfgItem)cds.SelectedItems[i]);
+                    listSelectedItems.Add((DialPlanCfgItem)dgDialPlan.SelectedItems[i]);
                 }
             }
             else return;
@@ -735,15 +726,14 @@ namespace SolmeRo
         private void CheckedCBox(object sender, RoutedEventArgs e)
         {
             CheckBox checkBox = sender as CheckBox;
-            bool? isCheckedNow = checkBox.IsChecked;
-            if (isCheckedNow.GetValueOrDefault() && isCheckedNow.HasValue)
+            if (checkBox.IsChecked == true)
             {
                 BtnApply.IsEnabled = true;
             }
-            else if (!(CBox_NetworkModify.IsChecked.GetValueOrDefault() || !CBox_NetworkModify.IsChecked.HasValue)
-                && !(CBox_AccountModify.IsChecked.GetValueOrDefault() || !CBox_AccountModify.IsChecked.HasValue)
-                && !(CBox_DialPlanModify.IsChecked.GetValueOrDefault() || !CBox_DialPlanModify.IsChecked.HasValue)
-                && !(ModifyDssKeyCBox.IsChecked.GetValueOrDefault() || !ModifyDssKeyCBox.IsChecked.HasValue))
+            else if (CBox_NetworkModify.IsChecked == false
+                && CBox_AccountModify.IsChecked == false
+                && CBox_DialPlanModify.IsChecked == false
+                && ModifyDssKeyCBox.IsChecked == false)
             {
                 BtnApply.IsEnabled = false;
             }
@@ -783,19 +773,17 @@ namespace SolmeRo
         {
             // LAN mode and key presses enable Apply only while a Modify box other than DSS is
             // checked.
-            bool? isChecked = CBox_NetworkModify.IsChecked;
-            if ((isChecked.GetValueOrDefault() && isChecked.HasValue)
-                || (CBox_DialPlanModify.IsChecked.GetValueOrDefault() && CBox_DialPlanModify.IsChecked.HasValue)
-                || (CBox_AccountModify.IsChecked.GetValueOrDefault() && CBox_AccountModify.IsChecked.HasValue))
+            if (CBox_NetworkModify.IsChecked == true
+                || CBox_DialPlanModify.IsChecked == true
+                || CBox_AccountModify.IsChecked == true)
                 BtnApply.IsEnabled = true;
         }
 
         private void MetroWindow_KeyUp(object sender, KeyEventArgs e)
         {
-            bool? isChecked = CBox_NetworkModify.IsChecked;
-            if ((isChecked.GetValueOrDefault() && isChecked.HasValue)
-                || (CBox_DialPlanModify.IsChecked.GetValueOrDefault() && CBox_DialPlanModify.IsChecked.HasValue)
-                || (CBox_AccountModify.IsChecked.GetValueOrDefault() && CBox_AccountModify.IsChecked.HasValue))
+            if (CBox_NetworkModify.IsChecked == true
+                || CBox_DialPlanModify.IsChecked == true
+                || CBox_AccountModify.IsChecked == true)
                 BtnApply.IsEnabled = true;
         }
 
@@ -833,7 +821,7 @@ namespace SolmeRo
                     {
                         // Text templates read the account from fixed keys and do not use the paths
                         // built from the system XML.
-                        TBox_webAccount.Text = cfgTxtutils.getValue("Account1 Name");
+                        TBox_webAccount.Text = cfgTxtUtils.getValue("Account1 Name");
                     }
                 }
 
@@ -849,7 +837,7 @@ namespace SolmeRo
                     }
                     else
                     {
-                        TBox_webPin.Text = cfgTxtutils.getValue("Account1 Password");
+                        TBox_webPin.Text = cfgTxtUtils.getValue("Account1 Password");
                     }
                 }
 
@@ -871,7 +859,7 @@ namespace SolmeRo
                     }
                     else
                     {
-                        TBox_menuPin.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathPhoneMenuPin));
+                        TBox_menuPin.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathPhoneMenuPin));
                     }
                 }
 
@@ -887,7 +875,7 @@ namespace SolmeRo
                     }
                     else
                     {
-                        TBox_kLockPin.Text = cfgTxtutils.getValue(cfgTxtutils.parseValue(mPathPhoneLockPin));
+                        TBox_kLockPin.Text = cfgTxtUtils.getValue(cfgTxtUtils.parseValue(mPathPhoneLockPin));
                     }
 
                 }
@@ -905,17 +893,17 @@ namespace SolmeRo
 
             if (!mIsXml)
             {
-                List<string> keyLines = new FunctionKeyHelper().funKeyToLines(cfgTxtutils, funKeyList, mIsNewPlatform);
+                List<string> keyLines = new FunctionKeyHelper().funKeyToLines(cfgTxtUtils, funKeyList, mIsNewPlatform);
                 string tag = mIsNewPlatform ? "--Dsskey Config1--" : "--Function Key--";
                 // On the new platform, the block under the tag holds 4 more lines than the Fkey
                 // entries themselves, and the count removed here must match the old block,
                 // otherwise stale lines or lines of the following section would be affected.
-                int amount = mIsNewPlatform ? cfgTxtutils.AmountStartWith("Fkey") + 4 : cfgTxtutils.AmountStartWith("Fkey");
+                int amount = mIsNewPlatform ? cfgTxtUtils.AmountStartWith("Fkey") + 4 : cfgTxtUtils.AmountStartWith("Fkey");
                 // The position is looked up again before addRange, because delRange shifts the
                 // lines; the new key lines go right after the tag line.
-                cfgTxtutils.delRange(cfgTxtutils.getPosition(tag) + 1, amount);
-                cfgTxtutils.addRange(cfgTxtutils.getPosition(tag) + 1, keyLines);
-                cfgTxtutils.save(mAdvanceCfg.TemplateFilePath);
+                cfgTxtUtils.delRange(cfgTxtUtils.getPosition(tag) + 1, amount);
+                cfgTxtUtils.addRange(cfgTxtUtils.getPosition(tag) + 1, keyLines);
+                cfgTxtUtils.save(mAdvanceCfg.TemplateFilePath);
             }
             else
             {

@@ -47,11 +47,11 @@ namespace SolmeRo
 
         private void HdlMenuEvent(object sender, RoutedEventArgs e)
         {
-            MenuItem tmpMenu = (MenuItem)e.OriginalSource;
+            MenuItem menu = (MenuItem)e.OriginalSource;
 
             // The menu item is identified by its localized header text, so the header and this
             // string must come from the same resource.
-            if (tmpMenu.Header.Equals(Lang.GetDynamicString("strDelete")))
+            if (menu.Header.Equals(Lang.GetDynamicString("strDelete")))
             {
                 DeleteSelectedItems();
             }
@@ -139,21 +139,21 @@ namespace SolmeRo
                 || Keyboard.IsKeyDown(Key.RightCtrl))
                 return;
 
-            C1.WPF.DataGrid.DataGridCell widget = ConfigList.GetCellFromFrameworkElement(e.OriginalSource as FrameworkElement);
-            if (widget != null)
+            C1.WPF.DataGrid.DataGridCell cell = ConfigList.GetCellFromFrameworkElement(e.OriginalSource as FrameworkElement);
+            if (cell != null)
             {
-                Account item = widget.Row.DataItem as Account;
-                Account sels;
+                Account item = cell.Row.DataItem as Account;
+                Account selected;
                 foreach (object sel in ConfigList.SelectedItems)
                 {
-                    sels = sel as Account;
+                    selected = sel as Account;
                     // Rows are matched by MAC address, not by object reference.
-                    if (sels.Dev.Mac == item.Dev.Mac)
+                    if (selected.Dev.Mac == item.Dev.Mac)
                         return;
                 }
 
                 ConfigList.Selection.Clear();
-                ConfigList.Selection.Add(widget);
+                ConfigList.Selection.Add(cell);
             }
         }
     }

@@ -89,14 +89,14 @@ namespace SolmeRo
         /// mIsXml, which comes from the template's extension. A combo box with no selection, or a
         /// setting that was not found, leaves that setting unchanged.
         /// </summary>
-        private void ApplyConfig2File(string tmplateFileFullName)
+        private void ApplyConfig2File(string templateFilePath)
         {
             CfgXmlUtils xmlCfg = null;
             CfgTxtUtils txtCfg = null;
             if (mIsXml)
-                xmlCfg = new CfgXmlUtils(tmplateFileFullName);
+                xmlCfg = new CfgXmlUtils(templateFilePath);
             else
-                txtCfg = new CfgTxtUtils(tmplateFileFullName);
+                txtCfg = new CfgTxtUtils(templateFilePath);
 
             //------Language-------------
             ConfigItem itemlang = null;
@@ -157,7 +157,7 @@ namespace SolmeRo
             if (mIsXml)
                 xmlCfg.FormatAndSave();
             else
-                txtCfg.save(tmplateFileFullName);
+                txtCfg.save(templateFilePath);
         }
 
         private void NaviPrevButton_Click(object sender, RoutedEventArgs e)
@@ -357,10 +357,10 @@ namespace SolmeRo
             mAdvanceCfg.DirConfigFiles = mWindow.DirConfigFiles;
 
             ProvisionAdvancePage pap = new ProvisionAdvancePage(mAdvanceCfg);
-            ((Window)pap).ShowDialog();
+            pap.ShowDialog();
         }
 
-        private void BtnTemplateAppy_Click(object sender, RoutedEventArgs e)
+        private void BtnTemplateApply_Click(object sender, RoutedEventArgs e)
         {
             if (!UMessageBox.show( Lang.GetDynamicString("strTips"),
                                     Lang.GetDynamicString("strSave2Template"),
@@ -378,10 +378,10 @@ namespace SolmeRo
 
         private void BtnFinish_Click(object sender, RoutedEventArgs e)
         {
-            // Runs BgWoker_DoWork under a progress window. A false return is reported to the user
+            // Runs Worker_DoWork under a progress window. A false return is reported to the user
             // as an error.
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += BgWoker_DoWork;
+            bw.DoWork += Worker_DoWork;
 
             if (!BGWorkerWindow.BGWorker.show(Lang.GetDynamicString("strProcessing"), "", bw))
             {
@@ -412,7 +412,7 @@ namespace SolmeRo
                     }
                 }
                 mWindow.Result = true;
-                ((Window)mWindow).Close();
+                mWindow.Close();
             }
         }
 
@@ -420,9 +420,9 @@ namespace SolmeRo
         /// Runs on a worker thread. File work that touches the UI or page state is sent to the
         /// dispatcher, so it can still be running after the loop has ended.
         /// </summary>
-        private void BgWoker_DoWork(object sender, DoWorkEventArgs e)
+        private void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            BackgroundWorker Worker = sender as BackgroundWorker;
+            BackgroundWorker worker = sender as BackgroundWorker;
 
             if (mFinishedList != null)
                 mFinishedList.Clear();
@@ -431,11 +431,11 @@ namespace SolmeRo
             double counter = 0;
 
             mMessage = null;
-            string tmp = null;
-            string ConFileName = null;
+            string modelDir = null;
+            string configFileName = null;
             foreach (Account item in mAccountList)
             {
-                if (Worker.CancellationPending)
+                if (worker.CancellationPending)
                 {
                     e.Cancel = true;
                     break;
@@ -444,15 +444,15 @@ namespace SolmeRo
                 string configFilePath = null;
                 try
                 {
-                    tmp = mDirConfigFiles + "/" + item.Dev.Model;
-                    if (!Directory.Exists(tmp))
+                    modelDir = mDirConfigFiles + "/" + item.Dev.Model;
+                    if (!Directory.Exists(modelDir))
                     {
-                        Directory.CreateDirectory(tmp);
+                        Directory.CreateDirectory(modelDir);
                     }
                     // A device's config file is named after its formatted MAC address, inside a
                     // folder named after its model.
-                    ConFileName = DeviceUtils.MacFormat(item.Dev.Mac);
-                    configFilePath = tmp + "/" + ConFileName + ".cfg";
+                    configFileName = DeviceUtils.MacFormat(item.Dev.Mac);
+                    configFilePath = modelDir + "/" + configFileName + ".cfg";
                     item.Dev.ConfigPath = configFilePath;
                 }
                 catch
@@ -462,7 +462,7 @@ namespace SolmeRo
                 }
                 // Progress is the share of devices already done, e.g. the third of 4 devices
                 // reports (2/4)*100 = 50.
-                Worker.ReportProgress((int)((counter / mAccountList.Count) * 100), item.Dev.Mac);
+                worker.ReportProgress((int)((counter / mAccountList.Count) * 100), item.Dev.Mac);
                 if (File.Exists(configFilePath))
                 {
                     // ApplyConfig2File reads combo box selections, so it must run on the UI
@@ -484,11 +484,11 @@ namespace SolmeRo
                             {
                                 mAdvanceCfg.ApplyCommCfg2File(mAdvanceCfg.CommCfgItemList, xmlUtil);
                             }
-                            ConfigNode fNameNode = mLocalCfg.GetXmlNode("Common/DialPlan/DialPlanListEntry");
-                            if(fNameNode != null)
+                            ConfigNode entryNode = mLocalCfg.GetXmlNode("Common/DialPlan/DialPlanListEntry");
+                            if(entryNode != null)
                             {
-                                string fileconfigstring = fNameNode.NameInConfig;
-                                 mAdvanceCfg.ApplyDialPlanCfg2File(mAdvanceCfg.DialPlanModify, mAdvanceCfg.DialPlanCfgItemList, fileconfigstring,xmlUtil);
+                                string entryPath = entryNode.NameInConfig;
+                                 mAdvanceCfg.ApplyDialPlanCfg2File(mAdvanceCfg.DialPlanModify, mAdvanceCfg.DialPlanCfgItemList, entryPath,xmlUtil);
                             }
                            
                         }
@@ -533,7 +533,7 @@ namespace SolmeRo
         {
             BtnNaviNext.IsEnabled = enable;
             BtnAdvance.IsEnabled = enable;
-			BtnTemplateAppy.IsEnabled = enable;
+			BtnTemplateApply.IsEnabled = enable;
             BtnFinish.IsEnabled = enable;
         }
 

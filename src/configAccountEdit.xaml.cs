@@ -423,7 +423,7 @@ namespace SolmeRo
             if (dialog.ShowDialog().Value)
             {
                 long fileSize = 0;
-                var fileNames = dialog.FileName;
+                var fileName = dialog.FileName;
                 try
                 {
                     // The size check reads the stream length; if opening fails the error is shown
@@ -440,7 +440,7 @@ namespace SolmeRo
                 // Files of 100,000,000 bytes or more are refused before parsing.
                 if (fileSize < 100000000)
                 {
-                    var data = excelHelper.ImportExcel(fileNames);
+                    var data = excelHelper.ImportExcel(fileName);
                     var repList = excelHelper.getRepData(data);
                     
                     // An import is applied only when no file name repeats; otherwise the repeated

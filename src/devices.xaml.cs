@@ -80,32 +80,32 @@ namespace SolmeRo
                 {
                     DataSet dsDev = devHandler.GetDeviceDataSet();
 
-                    var devs = from devices in dsDev.Tables["Devices"].AsEnumerable()
+                    var devs = from row in dsDev.Tables["Devices"].AsEnumerable()
                                    select new Device()
                                    {
                                        // Parse throws if id, online, route_port or chk_times
                                        // is empty or malformed, which aborts the whole load.
-                                       Id = Int32.Parse(devices["id"].ToString()),
-                                       Model = (devices["model"].ToString()),
-                                       Mac = (devices["mac"].ToString()),
-                                       RegStateSrv1 = (devices["reg_state_srv1"].ToString()),
-                                       RegStateSrv2 = (devices["reg_state_srv2"].ToString()),
-                                       Ip = (devices["ip"].ToString()),
-                                       Version = (devices["version"].ToString()),
-                                       Sip = (devices["sip"].ToString()),
-                                       Name = (devices["name"].ToString()),
-                                       Alias = (devices["alias"].ToString()),
-                                       Hotel = (devices["hotel"].ToString()),
-                                       Floor = (devices["floor"].ToString()),
-                                       Room = (devices["room"].ToString()),
-                                       ChkTimes = Int32.Parse(devices["chk_times"].ToString()),
-                                       Account = (devices["account"].ToString()),
-                                       Pin = (devices["pin"].ToString()),
-                                       Vendor = (devices["vendor"].ToString()),
-                                       Online = Boolean.Parse(devices["online"].ToString()),
-                                       CreateTime = (devices["create_time"].ToString()),
-                                       RouteIp = (devices["route_ip"].ToString()),
-                                       RoutePort = Int32.Parse(devices["route_port"].ToString()),
+                                       Id = Int32.Parse(row["id"].ToString()),
+                                       Model = row["model"].ToString(),
+                                       Mac = row["mac"].ToString(),
+                                       RegStateSrv1 = row["reg_state_srv1"].ToString(),
+                                       RegStateSrv2 = row["reg_state_srv2"].ToString(),
+                                       Ip = row["ip"].ToString(),
+                                       Version = row["version"].ToString(),
+                                       Sip = row["sip"].ToString(),
+                                       Name = row["name"].ToString(),
+                                       Alias = row["alias"].ToString(),
+                                       Hotel = row["hotel"].ToString(),
+                                       Floor = row["floor"].ToString(),
+                                       Room = row["room"].ToString(),
+                                       ChkTimes = Int32.Parse(row["chk_times"].ToString()),
+                                       Account = row["account"].ToString(),
+                                       Pin = row["pin"].ToString(),
+                                       Vendor = row["vendor"].ToString(),
+                                       Online = Boolean.Parse(row["online"].ToString()),
+                                       CreateTime = row["create_time"].ToString(),
+                                       RouteIp = row["route_ip"].ToString(),
+                                       RoutePort = Int32.Parse(row["route_port"].ToString()),
                                    };
 
                     // The rows are copied into Device objects by the List constructor on the next

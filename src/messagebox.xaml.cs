@@ -16,7 +16,7 @@ namespace SolmeRo {
 		/// Stays false unless the first button's Click handler runs, so closing by Escape, the
 		/// window's close button or the second button reports false.
 		/// </summary>
-		bool resualt=false;
+		bool result=false;
 
 		private UMessageBox() {
 			InitializeComponent();
@@ -107,7 +107,7 @@ namespace SolmeRo {
 			}
 			box.ShowDialog();
 
-			return box.resualt;
+			return box.result;
 		}
 
 		
@@ -116,12 +116,12 @@ namespace SolmeRo {
 		/// handler.
 		/// </summary>
 		private void Yes_MouseLeftButtonDown(object sender,RoutedEventArgs e) {
-			resualt=true;
+			result=true;
 			this.Close();
 		}
 
 		private void No_MouseLeftButtonDown(object sender,RoutedEventArgs e) {
-			resualt=false;
+			result=false;
 			this.Close();
 		}
 
@@ -142,7 +142,7 @@ namespace SolmeRo {
 
 			// Escape always counts as the negative answer, whatever button has focus.
 			if(e.Key==Key.Escape) {
-				resualt=false;
+				result=false;
 				this.Close();
 			}
 		}

@@ -9,7 +9,7 @@ namespace SolmeRo.BGWorkerWindow
     /// </summary>
     public partial class BGWorker : MahApps.Metro.Controls.MetroWindow
     {
-        private bool mResualt = false;
+        private bool mResult = false;
         private BackgroundWorker mBgWorker = null;
 
         private BGWorker()
@@ -37,14 +37,14 @@ namespace SolmeRo.BGWorkerWindow
 
             mw.ShowDialog();
 
-            return mw.mResualt;
+            return mw.mResult;
         }
 
         private void CompletedWork(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error == null && e.Cancelled == false)
             {
-                mResualt = true;
+                mResult = true;
             }
             // Failed or cancelled work closes the window as well, unless Cancel already closed
             // it, and show returns false.
