@@ -63,10 +63,10 @@ namespace SolmeRo
                                      Lang.GetDynamicString("strYes"),
                                      Lang.GetDynamicString("strNo"), false))
             {
-                UserHandler uSql = new UserHandler();
-                User user = uSql.GetUserByName(mMainWind.LoginUser.Username);
+                UserHandler userHandler = new UserHandler();
+                User user = userHandler.GetUserByName(mMainWind.LoginUser.Username);
                 user.Password = User.HashPassword(NewPwdPBox.Password);
-                uSql.UpdateUser(user);
+                userHandler.UpdateUser(user);
                 mMainWind.LoginUser.Password = user.Password;
 
                 ResetModifyPwdPanel(null, null);
@@ -103,7 +103,7 @@ namespace SolmeRo
 
         private void AddAccount(object sender, RoutedEventArgs e)
         {
-            UserHandler uSql = new UserHandler();
+            UserHandler userHandler = new UserHandler();
 
             ClearAddPanelTip();
 
@@ -113,7 +113,7 @@ namespace SolmeRo
             }
             else
             {
-                User user = uSql.GetUserByName(NewUserTBox.Text);
+                User user = userHandler.GetUserByName(NewUserTBox.Text);
                 if(user != null)
                 {
                     NewUserTip.Content = "* " + Lang.GetDynamicString("strUsrExist");
@@ -155,7 +155,7 @@ namespace SolmeRo
                         user.Priority = (int)SolmeRo.DB.User.Priorities.user;
                     }
 
-                    if (uSql.AddUser(user))
+                    if (userHandler.AddUser(user))
                     {
                         UMessageBox.show(Lang.GetDynamicString("strSuccess"));
                         ResetAddPanel(null, null);
@@ -168,9 +168,9 @@ namespace SolmeRo
 
         private void prepareUserList()
         {
-            UserHandler uSql = new UserHandler();
+            UserHandler userHandler = new UserHandler();
 
-            mUserList = uSql.GetAllUser();
+            mUserList = userHandler.GetAllUser();
             mNameList = new List<string>();
 
             foreach(User user in mUserList)
@@ -206,8 +206,8 @@ namespace SolmeRo
                          Lang.GetDynamicString("strYes"),
                          Lang.GetDynamicString("strNo"),true))
             {
-                UserHandler uSql = new UserHandler();
-                if (uSql.DeleteUser(mUserList[UsersCBox.SelectedIndex].Id) == true)
+                UserHandler userHandler = new UserHandler();
+                if (userHandler.DeleteUser(mUserList[UsersCBox.SelectedIndex].Id) == true)
                 {
                     if (mMainWind.LoginUser.Username.Equals(mUserList[UsersCBox.SelectedIndex].Username))
                     {

@@ -28,9 +28,9 @@ namespace SolmeRo
 
         private void Discovery(object sender, RoutedEventArgs e)
         {
-            SIPHandler SH = SIPHandler.GetInstance();
+            SIPHandler sipHandler = SIPHandler.GetInstance();
             // False means no network is available and nothing was queued.
-            if (!SH.MulticastNotify())
+            if (!sipHandler.MulticastNotify())
             {
                 UMessageBox.show(Lang.GetDynamicString("strTips"), Lang.GetDynamicString("strNetworkNotReady"), Lang.GetDynamicString("strOk"));
             }

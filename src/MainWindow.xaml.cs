@@ -201,8 +201,8 @@ namespace SolmeRo
             log.Operater = LoginUser.Username;
             log.Action = action;
 
-            LogHandler LH = new LogHandler();
-            LH.AddLog(log);
+            LogHandler logHandler = new LogHandler();
+            logHandler.AddLog(log);
         }
     }
 }

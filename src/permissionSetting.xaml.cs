@@ -51,8 +51,8 @@ namespace SolmeRo
 
         private void prepareUserList()
         {
-            UserHandler userH = new UserHandler();
-            mUserList = userH.GetAllUser();
+            UserHandler userHandler = new UserHandler();
+            mUserList = userHandler.GetAllUser();
             mNameList = new List<string>();
             // mNameList and mUserList are kept in the same order, so a combo box index is also an
             // index into mUserList.
@@ -75,7 +75,7 @@ namespace SolmeRo
             if (UMessageBox.show(Lang.GetDynamicString("strConfirm"), Lang.GetDynamicString("strApply") + "?",
                      Lang.GetDynamicString("strYes"), Lang.GetDynamicString("strNo"), false))
             {
-                UserHandler userH = new UserHandler();
+                UserHandler userHandler = new UserHandler();
                 // The edited User is the object held in mUserList, so the new flags persist in
                 // memory for later resets even if UpdateUser fails.
                 User user = mUserList[UsersCBox.SelectedIndex];
@@ -89,7 +89,7 @@ namespace SolmeRo
                 user.AllowSync = GetCheckedState(SyncChkBox);
                 user.AllowReprovision = GetCheckedState(ReprovisionChkBox);
                 user.AllowPermissionEdit = GetCheckedState(EditPermissionChkBox);
-                userH.UpdateUser(user);
+                userHandler.UpdateUser(user);
             }
         }
 
