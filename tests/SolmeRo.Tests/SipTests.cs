@@ -15,7 +15,7 @@ using Xunit;
 namespace SolmeRo.Tests
 {
     /// <summary>
-    /// The SIP jobs through the program's own code: the stack on 10.77.0.1:5060, the multicast
+    /// SIP through the program's own code: the stack on 10.77.0.1:5060, the multicast
     /// receiver on 224.0.1.75:5060 and fake phones on 10.77.0.2 (each test its own port).
     /// </summary>
     public class SipTests
