@@ -126,19 +126,19 @@ namespace SolmeRo
             // With Ctrl held the grid's own multi-select is left alone.
             if(System.Windows.Input.Keyboard.IsKeyDown(Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightCtrl)) return;
             //方法1：检测是否选中数据行
-            C1.WPF.DataGrid.DataGridCell tmpCell = LogGrid.GetCellFromFrameworkElement(e.OriginalSource as FrameworkElement);
-            if (tmpCell != null)
+            C1.WPF.DataGrid.DataGridCell cell = LogGrid.GetCellFromFrameworkElement(e.OriginalSource as FrameworkElement);
+            if (cell != null)
             {
-                LogInfo r = tmpCell.Row.DataItem as LogInfo;
+                LogInfo log = cell.Row.DataItem as LogInfo;
                 //检测是否已有记录被选中
-                foreach (LogInfo v in LogGrid.SelectedItems)
+                foreach (LogInfo selected in LogGrid.SelectedItems)
                 {
                     //label:如果已选中则不再进行重复选择操作
-                    if (v.Id == r.Id) return;
+                    if (selected.Id == log.Id) return;
                 }
                 LogGrid.Selection.Clear();
-                LogGrid.Selection.Add(tmpCell.Row, tmpCell.Row);
-                LogGrid.SelectedIndex = tmpCell.Row.Index;
+                LogGrid.Selection.Add(cell.Row, cell.Row);
+                LogGrid.SelectedIndex = cell.Row.Index;
             }
         }
 
@@ -184,17 +184,17 @@ namespace SolmeRo
                 // Refresh is skipped while a cell is being edited or two or more rows are
                 // selected, so merging does not disturb the edit or the selection.
                 if (editing || LogGrid.SelectedItems.Length >= 2) return;
-                List<LogInfo> tmpList = mLogHdler.GetLogs();
-                if (tmpList != null && tmpList.Count > 0 && mLogList != null)
+                List<LogInfo> fetched = mLogHdler.GetLogs();
+                if (fetched != null && fetched.Count > 0 && mLogList != null)
                 {
                     // Oldest first, so that rows inserted one by one at the top end newest first.
-                    tmpList.Reverse();
-                    foreach (LogInfo newTmp in tmpList)
+                    fetched.Reverse();
+                    foreach (LogInfo newLog in fetched)
                     {
                         bool bExist = false;
-                        foreach (LogInfo oldTmp in mLogList)
+                        foreach (LogInfo shownLog in mLogList)
                         {
-                            if (newTmp.Id == oldTmp.Id)
+                            if (newLog.Id == shownLog.Id)
                             {
                                 bExist = true;
                                 break;
@@ -203,13 +203,13 @@ namespace SolmeRo
                         // Only unseen Ids are added, each inserted at the top; existing rows keep
                         // their local edits. The check compares every pair, so cost grows with
                         // list size times fetch size.
-                        if (bExist == false) mLogList.Insert(0, newTmp);
+                        if (bExist == false) mLogList.Insert(0, newLog);
                     }
                     if (view != null)
                     {
                         try
                         {
-                            tmpList.Clear();
+                            fetched.Clear();
                             view.Refresh();
                         }
                         catch

@@ -35,7 +35,7 @@ namespace SolmeRo
         /// before touching the grid or devList.
         /// </summary>
         private System.Timers.Timer uiUpdateTimer = null;
-        private ICollectionView grpExpander = null;
+        private ICollectionView view = null;
         private DeviceHandler devHandler = null;
         private ICollection<Device> devList = null;
         /// <summary>
@@ -117,11 +117,11 @@ namespace SolmeRo
 
                     // Grouping by Model produces one expander per phone model; clearing first
                     // keeps repeated loads from stacking duplicate groups.
-                    grpExpander = CollectionViewSource.GetDefaultView(devList);
-                    if (grpExpander != null)
+                    view = CollectionViewSource.GetDefaultView(devList);
+                    if (view != null)
                     {
-                        grpExpander.GroupDescriptions.Clear();
-                        grpExpander.GroupDescriptions.Add(new PropertyGroupDescription("Model"));
+                        view.GroupDescriptions.Clear();
+                        view.GroupDescriptions.Add(new PropertyGroupDescription("Model"));
                     }
 
                     foreach (Device dev in devList)
@@ -299,14 +299,14 @@ namespace SolmeRo
                 }
             }
 
-            if (grpExpander != null)
+            if (view != null)
             {
                 try
                 {
                     // Changes are acknowledged only after they are merged; exceptions from the
                     // clear or the view refresh are swallowed.
                     devHandler.clearChangedDevices(newDevList);
-                    grpExpander.Refresh();
+                    view.Refresh();
                 }
                 catch
                 { 
@@ -399,7 +399,7 @@ namespace SolmeRo
                     devList.Remove(d);
                 }
 
-                grpExpander.Refresh();
+                view.Refresh();
                 
                 LogHandler logHandler = new LogHandler();
                 logHandler.AddLogs(logList);

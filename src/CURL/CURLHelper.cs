@@ -37,10 +37,8 @@ namespace SolmeRo.CURL
                 curlShare = new Share();
                 // libcurl calls these from worker threads around every touch of shared data; DNS
                 // and cookies get separate monitors so a cookie write never waits on a DNS lookup.
-                Share.LockFunction lFun = new Share.LockFunction(OnLock);
-                Share.UnlockFunction ulFun = new Share.UnlockFunction(OnUnlock);
-                curlShare.SetOpt(CURLSHoption.CURLSHOPT_LOCKFUNC, lFun);
-                curlShare.SetOpt(CURLSHoption.CURLSHOPT_UNLOCKFUNC, ulFun);
+                curlShare.SetOpt(CURLSHoption.CURLSHOPT_LOCKFUNC, new Share.LockFunction(OnLock));
+                curlShare.SetOpt(CURLSHoption.CURLSHOPT_UNLOCKFUNC, new Share.UnlockFunction(OnUnlock));
                 // Only DNS and cookies are shared, and they are the only two kinds OnLock and
                 // OnUnlock handle; sharing any other kind would leave it unlocked.
                 curlShare.SetOpt(CURLSHoption.CURLSHOPT_SHARE, CURLlockData.CURL_LOCK_DATA_DNS);

@@ -286,11 +286,11 @@ namespace SolmeRo.CURL
 
         private void Logout(Easy easy, string url)
         {
-            string LogoutStr = "DefaultLogout=Logout";
+            string logoutForm = "DefaultLogout=Logout";
             easy.SetOpt(CURLoption.CURLOPT_URL, url);
             easy.SetOpt(CURLoption.CURLOPT_POST, true);
-            easy.SetOpt(CURLoption.CURLOPT_POSTFIELDSIZE, LogoutStr.Length);
-            easy.SetOpt(CURLoption.CURLOPT_POSTFIELDS, LogoutStr);
+            easy.SetOpt(CURLoption.CURLOPT_POSTFIELDSIZE, logoutForm.Length);
+            easy.SetOpt(CURLoption.CURLOPT_POSTFIELDS, logoutForm);
             easy.Perform();
         }
 
